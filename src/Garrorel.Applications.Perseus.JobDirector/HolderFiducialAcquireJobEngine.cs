@@ -252,7 +252,7 @@ namespace Rendario.Applications.Perseus.JobDirector
                         }
                         catch (Exception ex)
                         {
-                            Log.Error(ex.Message, ex);
+                            Properties.Log.Error(ex.Message, ex);
                             fiducialRequest.Fiducial.FinishLocation();
                             throw;
                         }
@@ -279,7 +279,7 @@ namespace Rendario.Applications.Perseus.JobDirector
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(ex.Message, ex);                    
+                    Properties.Log.Error(ex.Message, ex);                    
                 }
                 OnCompleted();
             }

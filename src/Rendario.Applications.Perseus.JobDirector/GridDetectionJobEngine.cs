@@ -166,7 +166,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
                             if (detectGridFovs.Any())
                             {
-                                mainThreadDispatcher.BeginInvoke(new Action(() =>
+                                mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                                 {
                                     gridDetectionService.AddSquaresDetectedOnLayer(gdJob.TileLayer.Guid, detectGridFovs);
                                 }));
@@ -338,7 +338,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
         private void OnCompleted()
         {
-            mainThreadDispatcher.BeginInvoke(new Action(() =>
+            mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 State = JobState.Idle;
                 CurrentGridDetectionJob.JobState = JobState.Completed;
@@ -349,7 +349,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
         private void OnStopped()
         {
-            mainThreadDispatcher.BeginInvoke(new Action(() =>
+            mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 State = JobState.Idle;
                 Log.Info("TileLayer " + CurrentGridDetectionJob.TileLayer.DisplayName + " grid squares detection stopped");

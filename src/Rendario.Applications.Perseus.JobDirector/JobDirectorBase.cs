@@ -1335,7 +1335,7 @@ namespace Rendario.Applications.Perseus.JobDirector
                 }
                 else
                 {
-                    Properties.Log.Info("Failed to " + (queued ? "de-" : string.Empty) + "queue tile layer: " + tileLayerGuid + ". No job found.");
+                    Properties.Log.Info("Failed to " + (queued ? string.Empty : "de-") + "queue tile layer: " + tileLayerGuid + ". No job found.");
                 }
             }
         }

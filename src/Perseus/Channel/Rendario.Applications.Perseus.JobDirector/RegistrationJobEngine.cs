@@ -258,7 +258,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
         private void OnStopped()
         {
-            this.mainThreadDispatcher.BeginInvoke(
+            this.mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal,
                 new Action(() =>
                     {
                         this.State = JobState.Idle;
@@ -270,7 +270,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
         private void OnCompleted()
         {
-            this.mainThreadDispatcher.BeginInvoke(
+            this.mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal,
                 new Action(() =>
                     {
                         this.State = JobState.Idle;
@@ -283,7 +283,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
         private void OnError(Exception ex)
         {
-            this.mainThreadDispatcher.BeginInvoke(
+            this.mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal,
                 new Action(() =>
                     {
                         string msg =

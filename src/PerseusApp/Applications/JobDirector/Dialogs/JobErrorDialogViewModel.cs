@@ -2,9 +2,9 @@ using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.Buttons;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog.Contents;
 using System;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using static Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Contents;
+using static Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Contents;
 
 namespace Rendario.Applications.Perseus.JobDirector.Dialogs
 {

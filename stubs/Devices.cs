@@ -1,0 +1,304 @@
+// Stand-ins for the maker's processing engines and the microscope, driven by their input: the stitch
+// manager (stitching and tile registration), the focus-stack processing service, the microscope stage and
+// the holder acquisition plug-in that "acquires" fiducial images.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Maps.Common.Various;
+using Maps.Plugins.Data;
+using Maps.Plugins.DataTypes;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Imaging;
+using Rendario.Imaging.IO;
+using Rendario.Types;
+
+namespace Rendario.Applications.Perseus.Host
+{
+    /// <summary>Stitches a tile layer by placing each acquired tile at its grid position; registers tile layers.</summary>
+    public class StitchManager : IStitchManager
+    {
+        private readonly ProjectService projectService;
+        private readonly ConcurrentDictionary<TileLayer, RegistrationWatcher> registrations = new ConcurrentDictionary<TileLayer, RegistrationWatcher>();
+        private volatile bool cancelRequested;
+
+        public StitchManager(ProjectService projectService) { this.projectService = projectService; }
+
+        public event EventHandler<Interfaces.ProgressChangedEventArgs> ProgressChanged;
+        public event EventHandler<StitchingCompletedEventArgs> StitchingCompleted;
+        public event EventHandler<StateChangedEventArgs> StateChanged;
+        public event EventHandler<CurrentActivityDescriptionChangedEventArgs> CurrentActivityDescriptionChanged;
+
+        public void Stitch(StitchingParameters parameters)
+        {
+            cancelRequested = false;
+            var layer = parameters.TileLayer;
+            try
+            {
+                StateChanged?.Invoke(this, new StateChangedEventArgs(StitchingState.Starting));
+                StateChanged?.Invoke(this, new StateChangedEventArgs(StitchingState.Running));
+                string projectLocation = parameters.ProjectLocation ?? projectService.CurrentProject.FileSystemLocation;
+                RawImage output = null;
+                int done = 0, stepX = 0, stepY = 0;
+                for (int row = 0; row < layer.Rows; row++)
+                {
+                    for (int col = 0; col < layer.Columns; col++)
+                    {
+                        if (cancelRequested)
+                        {
+                            StateChanged?.Invoke(this, new StateChangedEventArgs(StitchingState.Idle));
+                            return;
+                        }
+                        CurrentActivityDescriptionChanged?.Invoke(this, new CurrentActivityDescriptionChangedEventArgs($"Stitching tile [{col},{row}]"));
+                        var tile = layer.Tiles[col, row];
+                        if (tile.Acquired)
+                        {
+                            string file = layer.GetFullTileName(projectLocation, tile.GetImageFilename(0, parameters.PlaneIndex, parameters.TimeFrame));
+                            using (var reader = new TiffFileReader(file))
+                            using (var image = reader.Read())
+                            {
+                                if (output == null)
+                                {
+                                    stepX = (int)Math.Round(image.Width * (1 - layer.OverlapHorizontal.ToDouble()));
+                                    stepY = (int)Math.Round(image.Height * (1 - layer.OverlapVertical.ToDouble()));
+                                    output = new RawImage(image.Width + (layer.Columns - 1) * stepX, image.Height + (layer.Rows - 1) * stepY, image.BitsPerPixel);
+                                }
+                                Paste(image, output, col * stepX, row * stepY);
+                            }
+                        }
+                        done++;
+                        ProgressChanged?.Invoke(this, new Interfaces.ProgressChangedEventArgs(new Percentage(100.0 * done / (layer.Rows * layer.Columns))));
+                    }
+                }
+                if (output == null)
+                {
+                    throw new InvalidOperationException($"Tile layer '{layer.DisplayName}' has no acquired tiles to stitch.");
+                }
+                string target = Path.Combine(projectLocation, parameters.TargetFilename);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                TiffFileWriter.Write(target, output);
+                var imageLayer = new ImageLayer(projectLocation, parameters.TargetFilename);
+                StitchingCompleted?.Invoke(this, new StitchingCompletedEventArgs(layer.CreateAdapter(), new ImageLayerAdapter(imageLayer)));
+            }
+            catch (Exception exception)
+            {
+                StitchingCompleted?.Invoke(this, new StitchingCompletedEventArgs(layer.CreateAdapter(), null, exception));
+            }
+        }
+
+        public void Cancel() => cancelRequested = true;
+
+        public void RegisterTileLayer(TileLayer tileLayer, string projectLocation, int channelIndex, string stitchingProfile) =>
+            registrations.GetOrAdd(tileLayer, layer => new RegistrationWatcher(layer)).Requested = true;
+
+        public IRegistrationWatcher CreateRegistrationWatcher(TileLayer tileLayer) => registrations.GetOrAdd(tileLayer, layer => new RegistrationWatcher(layer));
+
+        public void StopRegistration(TileLayer tileLayer)
+        {
+            if (registrations.TryRemove(tileLayer, out var watcher))
+            {
+                watcher.Cancel();
+            }
+        }
+
+        private static void Paste(RawImage tile, RawImage output, int left, int top)
+        {
+            for (int y = 0; y < tile.Height; y++)
+            {
+                Array.Copy(tile.Data, y * tile.Width, output.Data, (top + y) * output.Width + left, tile.Width);
+            }
+        }
+    }
+
+    /// <summary>Follows the registration of a tile layer tile by tile.</summary>
+    public class RegistrationWatcher : IRegistrationWatcher
+    {
+        private readonly TileLayer layer;
+
+        public RegistrationWatcher(TileLayer layer) { this.layer = layer; }
+
+        public event EventHandler<string> ProgressActivityChanged;
+        public event EventHandler<BackgroundProcessProgressChangedEventArgs> ProgressChanged;
+        public event EventHandler<BackgroundProcessFinishedEventArgs> Finished;
+
+        public bool Requested { get; set; }
+        public bool Cancelled { get; private set; }
+
+        public void Run()
+        {
+            if (!Requested)
+            {
+                Finished?.Invoke(this, new BackgroundProcessFinishedEventArgs(new InvalidOperationException($"No registration was requested for '{layer.DisplayName}'.")));
+                return;
+            }
+            int total = layer.Rows * layer.Columns, done = 0;
+            foreach (var tile in layer.Tiles.Cast<TileData>().OrderBy(tile => tile.Row).ThenBy(tile => tile.Column))
+            {
+                if (Cancelled)
+                {
+                    break;
+                }
+                ProgressActivityChanged?.Invoke(this, $"Registering tile [{tile.Column},{tile.Row}]");
+                ProgressChanged?.Invoke(this, new BackgroundProcessProgressChangedEventArgs(100 * ++done / total));
+            }
+            Finished?.Invoke(this, new BackgroundProcessFinishedEventArgs());
+        }
+
+        public void Cancel() => Cancelled = true;
+    }
+
+    /// <summary>Merges a focus stack: per pixel, the plane with the largest local contrast.</summary>
+    public class FocusStackProcessingService : IFocusStackProcessingService
+    {
+        private readonly ProjectService projectService;
+
+        public FocusStackProcessingService(ProjectService projectService) { this.projectService = projectService; }
+
+        /// <summary>Adds a one-plane copy of the layer to the project's current group.</summary>
+        public ITileLayer CreateMergedLayer(ITileLayer tileLayer)
+        {
+            var project = projectService.CurrentProject;
+            var merged = tileLayer.GetTileLayerForAdapter().Copy(true, true, true);
+            merged.DisplayName += " merged";
+            merged.Planes = 1;
+            merged.IsGeneratedLayer = true;
+            project.AssignUniqueLayerName(project.GetCurrentLayerGroup(), merged, true);
+            project.GetCurrentLayerGroup().Layers.Add(merged);
+            return merged.CreateAdapter();
+        }
+
+        public void ProcessFocusStack(ITileLayer tileLayer, int channel, ITile tile, string path)
+        {
+            var layer = tileLayer.GetTileLayerForAdapter();
+            var data = layer.Tiles[tile.Column, tile.Row];
+            var planes = Enumerable.Range(0, layer.Planes).Select(plane =>
+            {
+                using (var reader = new TiffFileReader(layer.GetFullTileName(projectService.CurrentProject.FileSystemLocation, data.GetImageFilename(channel, plane, layer.TimeFrames - 1))))
+                {
+                    return reader.Read();
+                }
+            }).ToList();
+            var merged = new RawImage(planes[0].Width, planes[0].Height, planes[0].BitsPerPixel);
+            for (int y = 0; y < merged.Height; y++)
+            {
+                for (int x = 0; x < merged.Width; x++)
+                {
+                    merged[x, y] = planes.OrderByDescending(plane => LocalContrast(plane, x, y)).First()[x, y];
+                }
+            }
+            TiffFileWriter.Write(path, merged);
+        }
+
+        /// <summary>The summed difference of the pixel to its eight neighbours.</summary>
+        private static int LocalContrast(RawImage image, int x, int y)
+        {
+            int contrast = 0;
+            for (int ny = Math.Max(0, y - 1); ny <= Math.Min(image.Height - 1, y + 1); ny++)
+            {
+                for (int nx = Math.Max(0, x - 1); nx <= Math.Min(image.Width - 1, x + 1); nx++)
+                {
+                    contrast += Math.Abs(image[nx, ny] - image[x, y]);
+                }
+            }
+            return contrast;
+        }
+    }
+
+    /// <summary>The microscope's stage.</summary>
+    public class Microscope : IMicroscopeManager
+    {
+        public bool CanRotateStage { get; set; }
+
+        /// <summary>The size of one camera pixel on the stage, in meters.</summary>
+        public double PixelSize { get; set; } = 1e-6;
+
+        public StagePositionValue CurrentStagePosition { get; private set; } =
+            new StagePositionValue { X = new LengthValue(0), Y = new LengthValue(0), R = new AngleValue(0) };
+
+        public void MoveTo(double x, double y) =>
+            CurrentStagePosition = new StagePositionValue { X = new LengthValue(x), Y = new LengthValue(y), R = CurrentStagePosition.R };
+    }
+
+    public class FiducialAcquisitionInfo : IFiducialAcquisitionInfo
+    {
+        public string FilePath { get; set; }
+        public SizeLengthValue FOV { get; set; }
+        public StagePositionValue StagePosition { get; set; }
+    }
+
+    /// <summary>
+    /// The holder acquisition plug-in: its camera image shows the fiducial's reference image where the fiducial
+    /// really lies, that is, shifted from where it is expected by <see cref="FiducialOffset"/> (pixels).
+    /// </summary>
+    public class HolderAcquisition : IHolderAcquisition
+    {
+        private readonly Microscope microscope;
+        private readonly List<FiducialInfo> acquired = new List<FiducialInfo>();
+
+        public HolderAcquisition(Microscope microscope) { this.microscope = microscope; }
+
+        public event EventHandler<EventArgs<string>> CurrentActivityChanged;
+
+        public Guid PluginGuid { get; } = Guid.NewGuid();
+        public bool CanAlign => true;
+        public Point FiducialOffset { get; set; }
+
+        public void OnStartHolderWork(IHolderInfo holder, object holderDefinition, object localCalibration, bool calibrate, object lockObject)
+        {
+            acquired.Clear();
+            CurrentActivityChanged?.Invoke(this, new EventArgs<string>("Starting holder work"));
+        }
+
+        /// <summary>The calibration found: each located fiducial's offset.</summary>
+        public object OnFinishHolderWork(IHolderInfo holder, object lockObject) =>
+            acquired.Where(fiducial => fiducial.Located).Distinct().ToDictionary(fiducial => fiducial.Name, fiducial => fiducial.TargetLocationOffset.Value);
+
+        public void PrepareFiducialAcquisition(IHolderInfo holder, IFiducialInfo fiducial, Position position, object definedParameters, object calibratedParameters, bool moveStage, bool setParameters, object lockObject)
+        {
+            if (moveStage)
+            {
+                microscope.MoveTo(position.X?.Meters ?? microscope.CurrentStagePosition.X.Value.Meters, position.Y?.Meters ?? microscope.CurrentStagePosition.Y.Value.Meters);
+            }
+        }
+
+        /// <summary>Writes the camera image, twice the reference's size, to a temporary file.</summary>
+        public IFiducialAcquisitionInfo AcquireFiducialImage(IHolderInfo holder, IFiducialInfo fiducial, object lockObject)
+        {
+            var info = (FiducialInfo)fiducial;
+            acquired.Add(info);
+            CurrentActivityChanged?.Invoke(this, new EventArgs<string>("Acquiring " + info.Name));
+            var stage = microscope.CurrentStagePosition;
+            using (var reference = info.GetReferenceImage())
+            {
+                var image = new RawImage(2 * reference.Width, 2 * reference.Height, reference.BitsPerPixel);
+                int left = reference.Width / 2 + FiducialOffset.X + (int)Math.Round((info.ExpectedLocation.X.RawValue - stage.X.Value.Meters) / microscope.PixelSize);
+                int top = reference.Height / 2 + FiducialOffset.Y + (int)Math.Round((info.ExpectedLocation.Y.RawValue - stage.Y.Value.Meters) / microscope.PixelSize);
+                for (int y = Math.Max(0, top); y < Math.Min(image.Height, top + reference.Height); y++)
+                {
+                    for (int x = Math.Max(0, left); x < Math.Min(image.Width, left + reference.Width); x++)
+                    {
+                        image[x, y] = reference[x - left, y - top];
+                    }
+                }
+                string file = Path.Combine(Path.GetTempPath(), $"fiducial-{Guid.NewGuid():N}.tif");
+                TiffFileWriter.Write(file, image);
+                return new FiducialAcquisitionInfo
+                {
+                    FilePath = file,
+                    FOV = new SizeLengthValue { Width = new LengthValue(image.Width * microscope.PixelSize), Height = new LengthValue(image.Height * microscope.PixelSize) },
+                    StagePosition = stage
+                };
+            }
+        }
+
+        public string GetPrepareDialogText(IHolderInfo holder, IFiducialInfo fiducial) => $"Prepare the acquisition of fiducial {((FiducialInfo)fiducial).Name}.";
+
+        public string GetFailedDialogText(IHolderInfo holder, IFiducialInfo fiducial) => $"Fiducial {((FiducialInfo)fiducial).Name} was not found. Adjust the stage and retry.";
+    }
+}

@@ -1,0 +1,101 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Windows.Threading;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces.Services;
+using Rendario.Applications.Perseus.Host;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.JobDirector;
+using Rendario.Applications.Perseus.JobDirector.Services;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Imaging;
+using Rendario.Imaging.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JobQueue.Tests
+{
+    /// <summary>The host's part, as the example does it: the application, both directors and a project in a temporary folder.</summary>
+    internal sealed class TestHost
+    {
+        public TestHost()
+        {
+            Application = new PerseusApplication();
+            Acquisition = new AcquisitionJobDirector(Application);
+            Processing = new ProcessingJobDirector(Application);
+            Acquisition.Initialize();
+            Processing.Initialize();
+            Engines = new AddJobEngineService(Acquisition, Processing);
+            MapsServices.Register<ICoreStitchingNotificationService>(StitchingNotification);
+            MapsServices.Register<IStitchingNotificationService>(StitchingNotification);
+            Project = new PerseusProject(Path.Combine(Path.GetTempPath(), "jobqueue-tests", Guid.NewGuid().ToString("N")));
+            Application.ProjectService.Open(Project);
+        }
+
+        public PerseusApplication Application { get; }
+        public AcquisitionJobDirector Acquisition { get; }
+        public ProcessingJobDirector Processing { get; }
+        public AddJobEngineService Engines { get; }
+        public StitchingNotificationService StitchingNotification { get; } = new StitchingNotificationService();
+        public PerseusProject Project { get; }
+
+        /// <summary>A tile layer whose tiles are TIFF files made by <paramref name="image"/>(row, column, plane, channel), added to the project.</summary>
+        public TileLayer AddTileLayer(int rows, int columns, Func<int, int, int, int, RawImage> image, int planes = 1, int channels = 1, string name = "Tiles")
+        {
+            var layer = new TileLayer(name, rows, columns, planes, channels);
+            foreach (TileData tile in layer.Tiles)
+            {
+                for (int plane = 0; plane < planes; plane++)
+                {
+                    for (int channel = 0; channel < channels; channel++)
+                    {
+                        string file = Application.ImageDataService.GetTileFilename(tile.Row, tile.Column, plane, channel, 0, null);
+                        TiffFileWriter.Write(layer.GetFullTileName(Project.FileSystemLocation, file), image(tile.Row, tile.Column, plane, channel), "<Tile row=\"" + tile.Row + "\"/>");
+                        tile.SetImageFilename(channel, plane, 0, file);
+                    }
+                }
+                tile.Acquired = true;
+            }
+            Project.GetCurrentLayerGroup().Layers.Add(layer);
+            return layer;
+        }
+
+        public static RawImage Image(int width, int height, Func<int, int, int> pixel, int bits = 8)
+        {
+            var image = new RawImage(width, height, bits);
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    image[x, y] = (ushort)pixel(x, y);
+                }
+            }
+            return image;
+        }
+
+        public static RawImage Read(string path)
+        {
+            using (var reader = new TiffFileReader(path))
+            {
+                return reader.Read();
+            }
+        }
+
+        /// <summary>Runs this thread's dispatcher, as the host's UI thread does, until the condition holds.</summary>
+        public static void PumpUntil(Func<bool> condition, int timeoutMilliseconds = 20000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < timeoutMilliseconds, "timed out");
+                var frame = new DispatcherFrame();
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                Dispatcher.PushFrame(frame);
+                Thread.Sleep(5);
+            }
+        }
+    }
+}
