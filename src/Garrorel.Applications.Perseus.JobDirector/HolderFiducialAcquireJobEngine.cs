@@ -242,7 +242,7 @@ namespace Rendario.Applications.Perseus.JobDirector
                                     // we will reacquire until the user skips, stops or we find it
                                     failToFind = true;
                                 }
-                            } while (!fiducialRequest.Fiducial.Located);
+                            } while (!fiducialRequest.Fiducial.Located && !stopped);
 
                             if (promptResponse == AdjustResponse.Stop)
                                 break;

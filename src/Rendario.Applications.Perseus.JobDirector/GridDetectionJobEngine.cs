@@ -149,6 +149,7 @@ namespace Rendario.Applications.Perseus.JobDirector
                     if (State == JobState.Stopping)
                     {
                         OnStopped();
+                        return;
                     }
                     else
                     {
