@@ -26,6 +26,8 @@ internal static class Program
         var processingDirector = new ProcessingJobDirector(application);
         acquisitionDirector.Initialize();
         processingDirector.Initialize();
+        acquisitionDirector.AddJobManagers(application.PluginContainer.GetServices<IJobManager>());
+        processingDirector.AddJobManagers(application.PluginContainer.GetServices<IJobManager>());
 
         var stitchingNotification = new StitchingNotificationService();
         MapsServices.Register<ICoreStitchingNotificationService>(stitchingNotification);
