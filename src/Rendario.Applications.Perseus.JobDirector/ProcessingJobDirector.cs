@@ -41,7 +41,7 @@ namespace Rendario.Applications.Perseus.JobDirector
         public override bool QueueJobs(IEnumerable<IJob> jobsToQueue)
         {
             var done = base.QueueJobs(jobsToQueue);
-            if (this.CanStart)
+            if (this.CanStart && !this.PreemptiveRun)
             {
                 this.TryStart();
             }
