@@ -15,7 +15,7 @@ namespace JobQueue.Tests
     {
         private static readonly Guid Plugin = Guid.NewGuid();
         private readonly TestHost host = new TestHost();
-        private readonly AcqEngine engine = new AcqEngine();
+        private readonly TestEngine engine = new TestEngine(job => job is AcqJob, true) { Stops = false };
         private readonly Manager manager = new Manager();
         private readonly Creator creator = new Creator();
 
@@ -233,30 +233,6 @@ namespace JobQueue.Tests
             public Guid TileLayerGuid => layers[0];
             public bool Contains(Guid layerGuid) => layers.Contains(layerGuid);
             public bool ContainsAnotherLayerExcept(Guid layerGuid) => layers.Any(guid => guid != layerGuid);
-        }
-
-        /// <summary>The plug-in's acquisition engine: starts a job and runs until the test reports.</summary>
-        private class AcqEngine : IJobEngine
-        {
-            public List<IJob> Started { get; } = new List<IJob>();
-            public Guid EngineGuid { get; } = Guid.NewGuid();
-            public bool UsesMicroscope => true;
-            public IJob CurrentJob => Started.LastOrDefault();
-            public bool CanStart => true;
-            public bool SupportsStop => false;
-            public JobState State { get; private set; }
-            public double Progress { get; private set; }
-            public string CurrentActivityDescription => "acquiring";
-            public bool CanServeJob(IJob job) => job is AcqJob;
-            public bool CheckPrerequisites(IJob job, out Tuple<string, Func<bool>> errorTuple) => (errorTuple = null) == null;
-            public void Start(IJob job) => Started.Add(job);
-            public void Stop() { }
-            public void Report(double progress) { Progress = progress; ProgressChanged?.Invoke(this, EventArgs.Empty); }
-#pragma warning disable CS0067
-            public event EventHandler CanStartChanged, StateChanged, ProgressChanged, Stopped, Completed, CurrentActivityDescriptionChanged;
-            public event EventHandler<WarningEventArgs> Warning;
-            public event EventHandler<JobErrorEventArgs> Error;
-#pragma warning restore CS0067
         }
 
         private class Manager : IJobManager

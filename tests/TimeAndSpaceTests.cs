@@ -61,7 +61,7 @@ namespace JobQueue.Tests
             host.Acquisition.Stop();
             Thread.Sleep(200);
             engine.Report(0.6);
-            engine.End(completed: false);
+            engine.Halt();
 
             Assert.Equal(measured, service.GetTimeRemaining(job.Guid));
             Assert.Equal(measured, ((JobTimeManager)host.Acquisition.TimeManager).GetTotalTime());
@@ -93,7 +93,7 @@ namespace JobQueue.Tests
             var next = Scan(host, 1, 3, 2);
             await StartScan(host, queueAlso: next);
 
-            engine.End(completed: true);
+            engine.Finish();
 
             Assert.Same(next, host.Acquisition.CurrentJob);
             Assert.Equal(TimeSpan.FromSeconds(6), host.Acquisition.TimeRemaining);
@@ -179,10 +179,10 @@ namespace JobQueue.Tests
             Assert.False(manager.MissingTimes);
         }
 
-        private static TestHost NewHost(out ScanEngine engine)
+        private static TestHost NewHost(out TestEngine engine)
         {
             var host = new TestHost();
-            engine = new ScanEngine();
+            engine = new TestEngine(job => job is ScanJob, true);
             host.Engines.AddJobEngine(engine);
             return host;
         }
@@ -215,53 +215,6 @@ namespace JobQueue.Tests
             protected override TileLayer Layer => TileLayer;
             public bool Contains(Guid layerGuid) => TileLayer?.Guid == layerGuid;
             public bool ContainsAnotherLayerExcept(Guid layerGuid) => false;
-        }
-
-        /// <summary>A plug-in's acquisition engine the test drives: progress, then stopped or completed.</summary>
-        private sealed class ScanEngine : IJobEngine
-        {
-            public Guid EngineGuid { get; } = Guid.NewGuid();
-            public bool UsesMicroscope => true;
-            public IJob CurrentJob { get; private set; }
-            public bool CanStart => true;
-            public bool SupportsStop => true;
-            public JobState State { get; private set; }
-            public double Progress { get; private set; }
-            public string CurrentActivityDescription => "scanning";
-#pragma warning disable CS0067
-            public event EventHandler CanStartChanged, StateChanged, ProgressChanged, Stopped, Completed, CurrentActivityDescriptionChanged;
-            public event EventHandler<WarningEventArgs> Warning;
-            public event EventHandler<JobErrorEventArgs> Error;
-#pragma warning restore CS0067
-
-            public bool CanServeJob(IJob job) => job is ScanJob;
-
-            public bool CheckPrerequisites(IJob job, out Tuple<string, Func<bool>> errorTuple)
-            {
-                errorTuple = null;
-                return true;
-            }
-
-            public void Start(IJob job)
-            {
-                CurrentJob = job;
-                State = ((Job)job).JobState = JobState.Running;
-            }
-
-            public void Stop() => State = JobState.Stopping;
-
-            public void Report(double progress)
-            {
-                Progress = progress;
-                ProgressChanged?.Invoke(this, EventArgs.Empty);
-            }
-
-            public void End(bool completed)
-            {
-                State = JobState.Idle;
-                ((Job)CurrentJob).JobState = completed ? JobState.Completed : JobState.Idle;
-                (completed ? Completed : Stopped)?.Invoke(this, EventArgs.Empty);
-            }
         }
     }
 }
