@@ -69,6 +69,18 @@ namespace JobQueue.Tests
         }
 
         [Fact]
+        public void ChannelIndexPastTheLayersChannelsStopsTheJobWithAnError()
+        {
+            var (host, layer, _) = GridLayer(Grid);
+            var events = Record(host);
+
+            host.Processing.QueueJob(new GridDetectionJob { DisplayName = "grid", TileLayer = layer, DetectionChannelIndex = 1 });
+            TestHost.PumpUntil(() => events.Contains("JobStopped"));
+
+            Assert.Equal(new[] { "Error IndexOutOfRangeException", "JobStopped" }, events);
+        }
+
+        [Fact]
         public void StopWhileEarlierSquaresAreClearedEndsStoppedAndLeavesTheJobStartable()
         {
             var (host, layer, _) = GridLayer(Grid);
@@ -119,6 +131,7 @@ namespace JobQueue.Tests
         [Theory]
         [InlineData(9, 0, 0.5, 10, 10, 8)] // rotated away from the median: dropped
         [InlineData(9, 0, 0, 20, 5, 8)] // not square: dropped
+        [InlineData(9, 0, 0, 4, 25, 8)] // a bar taller than wide, of the median surface: dropped
         [InlineData(9, 0, 0, 15, 15, 8)] // surface too large, in a corner without four neighbours: dropped
         [InlineData(9, 4, 0, 15, 15, 9)] // surface too large amid four neighbours: resized to the median, centred among them
         [InlineData(4, 0, 0.5, 10, 10, 0)] // three left after filtering: the tile's squares are cleared

@@ -108,6 +108,17 @@ namespace JobQueue.Tests
         }
 
         [Fact]
+        public void JobWithoutFiducialRequestsCompletes()
+        {
+            job.FiducialRequests.Clear();
+
+            Run("Completed");
+
+            Assert.Equal(new[] { "JobCompleted", "Completed" }, events);
+            Assert.Equal(JobState.Idle, host.Acquisition.State);
+        }
+
+        [Fact]
         public void DirectorStopDuringAnAcquisitionEndsBeforeTheNextFiducial()
         {
             var asked = new ConcurrentQueue<string>();

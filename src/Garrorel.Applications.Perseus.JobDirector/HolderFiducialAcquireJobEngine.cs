@@ -134,7 +134,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
             holderAcquisition.CurrentActivityChanged += holderAcquisition_CurrentActivityChanged;
 
-            if (HolderFiducialAcquireJob.FiducialRequests == null || HolderFiducialAcquireJob.FiducialRequests.Count == 0) return;
+            if (HolderFiducialAcquireJob.FiducialRequests == null || HolderFiducialAcquireJob.FiducialRequests.Count == 0) { State = JobState.Stopped; OnCompleted(); return; }
 
             try
             {

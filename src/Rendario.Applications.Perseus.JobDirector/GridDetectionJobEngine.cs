@@ -209,7 +209,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
             CurrentActivityDescription = "Detecting grid...";
 
-            if (layer.ChannelDefinitions.Count < channelIndex || channelIndex < 0)
+            if (layer.ChannelDefinitions.Count <= channelIndex || channelIndex < 0)
             {
                 var message = "Incorrect channel index defined to run grid detection on TileLayer "
                               + CurrentGridDetectionJob.TileLayer.DisplayName + ".";

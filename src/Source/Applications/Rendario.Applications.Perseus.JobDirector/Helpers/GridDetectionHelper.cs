@@ -343,7 +343,7 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
         private static bool IsSquare(Length width, Length height)
         {
             var factor = width.Meters / height.Meters;
-            factor = Math.Min(factor, Math.Abs(1.0 - factor));
+            factor = Math.Abs(1.0 - factor);
             return factor < SquarenessThreshold;
         }
 
