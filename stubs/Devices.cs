@@ -21,7 +21,7 @@ using Rendario.Types;
 
 namespace Rendario.Applications.Perseus.Host
 {
-    /// <summary>Stitches a tile layer by placing each acquired tile at its grid position; registers tile layers.</summary>
+    /// <summary>Stitches a tile layer by placing each acquired tile at its grid position, or at its registered one; registers tile layers.</summary>
     public class StitchManager : IStitchManager
     {
         private readonly ProjectService projectService;
@@ -44,8 +44,11 @@ namespace Rendario.Applications.Perseus.Host
                 StateChanged?.Invoke(this, new StateChangedEventArgs(StitchingState.Starting));
                 StateChanged?.Invoke(this, new StateChangedEventArgs(StitchingState.Running));
                 string projectLocation = parameters.ProjectLocation ?? projectService.CurrentProject.FileSystemLocation;
+                var positions = parameters.UseCalculatedPositions && registrations.TryGetValue(layer, out var registration) ? registration.Positions : null;
                 RawImage output = null;
                 int done = 0, stepX = 0, stepY = 0;
+                var origin = Point.Empty;
+                Point At(int col, int row) => positions?[col, row] ?? new Point(col * stepX, row * stepY);
                 for (int row = 0; row < layer.Rows; row++)
                 {
                     for (int col = 0; col < layer.Columns; col++)
@@ -67,9 +70,12 @@ namespace Rendario.Applications.Perseus.Host
                                 {
                                     stepX = (int)Math.Round(image.Width * (1 - layer.OverlapHorizontal.ToDouble()));
                                     stepY = (int)Math.Round(image.Height * (1 - layer.OverlapVertical.ToDouble()));
-                                    output = new RawImage(image.Width + (layer.Columns - 1) * stepX, image.Height + (layer.Rows - 1) * stepY, image.BitsPerPixel);
+                                    var corners = layer.Tiles.Cast<TileData>().Select(t => At(t.Column, t.Row)).ToList();
+                                    origin = new Point(corners.Min(p => p.X), corners.Min(p => p.Y));
+                                    output = new RawImage(image.Width + corners.Max(p => p.X) - origin.X, image.Height + corners.Max(p => p.Y) - origin.Y, image.BitsPerPixel);
                                 }
-                                Paste(image, output, col * stepX, row * stepY);
+                                var at = At(col, row);
+                                Paste(image, output, at.X - origin.X, at.Y - origin.Y);
                             }
                         }
                         done++;
@@ -95,7 +101,7 @@ namespace Rendario.Applications.Perseus.Host
         public void Cancel() => cancelRequested = true;
 
         public void RegisterTileLayer(TileLayer tileLayer, string projectLocation, int channelIndex, string stitchingProfile) =>
-            registrations.GetOrAdd(tileLayer, layer => new RegistrationWatcher(layer)).Requested = true;
+            registrations.GetOrAdd(tileLayer, layer => new RegistrationWatcher(layer)).Request(projectLocation, channelIndex);
 
         public IRegistrationWatcher CreateRegistrationWatcher(TileLayer tileLayer) => registrations.GetOrAdd(tileLayer, layer => new RegistrationWatcher(layer));
 
@@ -116,10 +122,15 @@ namespace Rendario.Applications.Perseus.Host
         }
     }
 
-    /// <summary>Follows the registration of a tile layer tile by tile.</summary>
+    /// <summary>
+    /// Registers a tile layer tile by tile on the requested channel: each tile goes to the shift near its grid position
+    /// where it differs least (mean absolute difference) from its placed left and upper neighbours in their overlap.
+    /// </summary>
     public class RegistrationWatcher : IRegistrationWatcher
     {
         private readonly TileLayer layer;
+        private string projectLocation;
+        private int channelIndex;
 
         public RegistrationWatcher(TileLayer layer) { this.layer = layer; }
 
@@ -127,8 +138,18 @@ namespace Rendario.Applications.Perseus.Host
         public event EventHandler<BackgroundProcessProgressChangedEventArgs> ProgressChanged;
         public event EventHandler<BackgroundProcessFinishedEventArgs> Finished;
 
-        public bool Requested { get; set; }
+        public bool Requested { get; private set; }
         public bool Cancelled { get; private set; }
+
+        /// <summary>Each acquired tile's registered position in pixels relative to the first tile, once registered.</summary>
+        public Point?[,] Positions { get; private set; }
+
+        public void Request(string projectLocation, int channelIndex)
+        {
+            this.projectLocation = projectLocation;
+            this.channelIndex = channelIndex;
+            Requested = true;
+        }
 
         public void Run()
         {
@@ -138,6 +159,8 @@ namespace Rendario.Applications.Perseus.Host
                 return;
             }
             int total = layer.Rows * layer.Columns, done = 0;
+            var images = new RawImage[layer.Columns, layer.Rows];
+            var positions = new Point?[layer.Columns, layer.Rows];
             foreach (var tile in layer.Tiles.Cast<TileData>().OrderBy(tile => tile.Row).ThenBy(tile => tile.Column))
             {
                 if (Cancelled)
@@ -145,12 +168,66 @@ namespace Rendario.Applications.Perseus.Host
                     break;
                 }
                 ProgressActivityChanged?.Invoke(this, $"Registering tile [{tile.Column},{tile.Row}]");
+                if (tile.Acquired)
+                {
+                    using (var reader = new TiffFileReader(layer.GetFullTileName(projectLocation, tile.GetImageFilename(channelIndex, 0, layer.TimeFrames - 1))))
+                    {
+                        images[tile.Column, tile.Row] = reader.Read();
+                    }
+                    positions[tile.Column, tile.Row] = Register(images, positions, tile.Column, tile.Row);
+                }
                 ProgressChanged?.Invoke(this, new BackgroundProcessProgressChangedEventArgs(100 * ++done / total));
+            }
+            if (!Cancelled)
+            {
+                Positions = positions;
             }
             Finished?.Invoke(this, new BackgroundProcessFinishedEventArgs());
         }
 
         public void Cancel() => Cancelled = true;
+
+        /// <summary>Searches shifts of up to 3 pixels (at most half the overlap) around the tile's grid position.</summary>
+        private Point Register(RawImage[,] images, Point?[,] positions, int col, int row)
+        {
+            var image = images[col, row];
+            int stepX = (int)Math.Round(image.Width * (1 - layer.OverlapHorizontal.ToDouble()));
+            int stepY = (int)Math.Round(image.Height * (1 - layer.OverlapVertical.ToDouble()));
+            int range = Math.Min(3, Math.Max(image.Width - stepX, image.Height - stepY) / 2);
+            var best = new Point(col * stepX, row * stepY);
+            double bestDifference = double.MaxValue;
+            for (int dy = -range; dy <= range; dy++)
+            {
+                for (int dx = -range; dx <= range; dx++)
+                {
+                    int x = col * stepX + dx, y = row * stepY + dy;
+                    long sum = 0, count = 0;
+                    foreach (var (c, r) in new[] { (col - 1, row), (col, row - 1) })
+                    {
+                        var other = c < 0 || r < 0 ? null : images[c, r];
+                        if (other == null)
+                        {
+                            continue;
+                        }
+                        var at = positions[c, r].Value;
+                        for (int py = Math.Max(y, at.Y); py < Math.Min(y + image.Height, at.Y + other.Height); py++)
+                        {
+                            for (int px = Math.Max(x, at.X); px < Math.Min(x + image.Width, at.X + other.Width); px++)
+                            {
+                                sum += Math.Abs(image[px - x, py - y] - other[px - at.X, py - at.Y]);
+                                count++;
+                            }
+                        }
+                    }
+                    if (count > 0 && (double)sum / count < bestDifference)
+                    {
+                        bestDifference = (double)sum / count;
+                        best = new Point(x, y);
+                    }
+                }
+            }
+            return best;
+        }
     }
 
     /// <summary>Merges a focus stack: per pixel, the plane with the largest local contrast.</summary>

@@ -59,6 +59,9 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>The tile layer the job works on, if any.</summary>
         protected virtual TileLayer Layer => null;
 
+        /// <summary>The steps of a job without a tile layer, each taking the time per tile.</summary>
+        protected virtual int Steps => 1;
+
         public void OnDataSpaceNeededChanged() => DataSpaceNeededChanged?.Invoke(this, EventArgs.Empty);
 
         /// <summary>Total: all tiles of the layer; Acquired: the acquired ones; each tile counted with the bytes of the first acquired tile's files.</summary>
@@ -75,11 +78,11 @@ namespace Rendario.Applications.Perseus.Project
             return new DataSize { Total = tiles.Count * tileBytes, Acquired = tiles.Count(tile => tile.Acquired) * tileBytes };
         }, cancellationToken);
 
-        /// <summary>Stores the tiles still to do times the time per tile with the host's estimation service.</summary>
+        /// <summary>Stores the tiles (or steps) still to do times the time per tile with the host's estimation service.</summary>
         public Task EstimateTimeNeededAsync() => Task.Run(() =>
         {
             var layer = Layer;
-            int tiles = layer == null ? 1 : layer.Rows * layer.Columns;
+            int tiles = layer == null ? Steps : layer.Rows * layer.Columns;
             int tilesToGo = (int)Math.Ceiling(tiles * (1 - Progress));
             MapsServices.GetService<JobTimeEstimationService>()?.SetJobTimeEstimation(Guid, TimeSpan.FromTicks(TimePerTile.Ticks * tilesToGo));
         });
@@ -201,6 +204,8 @@ namespace Rendario.Applications.Perseus.Project
         public bool NoStagePositioning { get; set; }
         public Func<FiducialInfo, string, AdjustResponse> PromptForUser { get; set; }
         public Func<FiducialInfo, string, AdjustResponse> PromptForAdjust { get; set; }
+
+        protected override int Steps => FiducialRequests.Count;
     }
 
     public class FiducialRequest

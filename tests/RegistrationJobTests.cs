@@ -1,9 +1,10 @@
 using System.Collections.Concurrent;
-using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Maps.Common.PerseusBase;
 using Rendario.Applications.Perseus.JobDirector;
 using Rendario.Applications.Perseus.Project;
+using Rendario.Types;
 using Xunit;
 
 namespace JobQueue.Tests
@@ -23,27 +24,39 @@ namespace JobQueue.Tests
         private static TileLayer AddLayer(TestHost host) =>
             host.AddTileLayer(2, 2, (row, col, plane, channel) => TestHost.Image(4, 4, (x, y) => 40 * channel + row + col), channels: 2);
 
+        /// <summary>A texture without repeats, so that a tile matches its neighbours at one shift only.</summary>
+        private static int Texture(int x, int y) => (x * x * 7 + y * y * 3 + x * y * 5 + x + 11 * y) % 251;
+
         [Fact]
-        public void QueuedRegistrationJobCompletesAndSetsReferenceChannel()
+        public void RegisteredTileIsStitchedWhereTheImageHasIt()
         {
             var events = new ConcurrentQueue<string>();
             var host = Setup(events);
-            var layer = AddLayer(host);
+            host.Engines.AddJobEngine(new StitchJobEngine(host.Application.StitchManager, host.StitchingNotification));
+            // 24-pixel tiles cut from one image on an 18-pixel grid (25% overlap); tile [1,1] lies 2 pixels right and 1 up of it
+            (int X, int Y) Cut(int row, int col) => row == 1 && col == 1 ? (20, 17) : (col * 18, row * 18);
+            var layer = host.AddTileLayer(2, 2, (row, col, plane, channel) => TestHost.Image(24, 24, (x, y) => Texture(Cut(row, col).X + x, Cut(row, col).Y + y)), channels: 2);
+            layer.OverlapHorizontal = layer.OverlapVertical = new Percentage(25);
             var progress = new ConcurrentQueue<double>();
-            var activities = new ConcurrentQueue<string>();
             host.Processing.ProgressChanged += (o, e) => progress.Enqueue(host.Processing.Progress);
-            host.Processing.CurrentActivityDescriptionChanged += (o, e) => activities.Enqueue(host.Processing.CurrentActivityDescription);
             var job = new RegistrationJob { DisplayName = "register", TileLayer = layer, RegistrationChannelIndex = 1 };
+            var stitch = new StitchJob { DisplayName = "stitch", TileLayer = layer, TargetFilename = "registered.tif", UseCalculatedPositions = true };
 
-            host.Processing.QueueJob(job);
-            TestHost.PumpUntil(() => host.Processing.State == JobState.Idle && events.Count > 0 && layer.ReferenceChannelIndex == 1);
+            host.Processing.QueueJobs(new IJob[] { job, stitch });
+            TestHost.PumpUntil(() => host.Processing.State == JobState.Idle && events.Count > 1 && layer.ReferenceChannelIndex == 1);
 
-            Assert.Equal(new[] { "JobCompleted register" }, events);
+            Assert.Equal(new[] { "JobCompleted register", "JobCompleted stitch" }, events);
             Assert.Equal(JobState.Completed, job.JobState);
-            Assert.Equal(new[] { 0, 0.25, 0.5, 0.75, 1, 0 }, progress);
-            Assert.Equal(new[] { "Registering tile [0,0]", "Registering tile [1,0]", "Registering tile [0,1]", "Registering tile [1,1]" },
-                activities.Where(a => a.StartsWith("Registering")));
-            Assert.Equal(1, layer.ReferenceChannelIndex);
+            Assert.Equal(new[] { 0, 0.25, 0.5, 0.75, 1, 0 }, progress.Take(6));
+            var image = TestHost.Read(Path.Combine(host.Project.FileSystemLocation, "registered.tif"));
+            Assert.Equal((44, 42), (image.Width, image.Height)); // grown to hold tile [1,1] at (20,17)
+            for (int y = 0; y < 24; y++)
+            {
+                for (int x = 0; x < 24; x++)
+                {
+                    Assert.Equal(Texture(20 + x, 17 + y), image[20 + x, 17 + y]);
+                }
+            }
         }
 
         [Fact]
