@@ -1,17 +1,11 @@
-// The host's part: creates the application, the two job directors and their engines the way Perseus
-// does, opens a project with a small tile layer, queues a stitch job and prints what the director reports.
+// The host's start: joins the module as Perseus does (JobQueueHost), opens a project with a small tile layer,
+// queues a stitch job and prints what the director reports.
 using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Threading;
 using Maps.Common.PerseusBase;
-using Maps.Common.Services;
 using Maps.Plugins.Data;
-using Maps.Plugins.Interfaces.Services;
-using Rendario.Applications.Perseus.Host;
-using Rendario.Applications.Perseus.Interfaces;
-using Rendario.Applications.Perseus.JobDirector;
-using Rendario.Applications.Perseus.JobDirector.Services;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Imaging;
 using Rendario.Imaging.IO;
@@ -21,32 +15,10 @@ internal static class Program
 {
     private static int Main()
     {
-        var application = new PerseusApplication();
-        var acquisitionDirector = new AcquisitionJobDirector(application);
-        var processingDirector = new ProcessingJobDirector(application);
-        acquisitionDirector.Initialize();
-        processingDirector.Initialize();
-        acquisitionDirector.AddJobManagers(application.PluginContainer.GetServices<IJobManager>());
-        processingDirector.AddJobManagers(application.PluginContainer.GetServices<IJobManager>());
-
-        var stitchingNotification = new StitchingNotificationService();
-        MapsServices.Register<ICoreStitchingNotificationService>(stitchingNotification);
-        MapsServices.Register<IStitchingNotificationService>(stitchingNotification);
-        var mipEngine = new MipJobEngine();
-        mipEngine.Initialize(application.PluginContainer);
-        var engines = new AddJobEngineService(acquisitionDirector, processingDirector);
-        engines.AddJobEngines(new IJobEngine[]
-        {
-            new StitchJobEngine(application.StitchManager, stitchingNotification),
-            new RegistrationJobEngine(application.StitchManager, application.ProjectService),
-            mipEngine,
-            new MipJobEnginePyramid(application),
-            new DeepFocusJobEngine(),
-            new GridDetectionJobEngine(application.ProjectService, application.GridDetectionService),
-            new HolderFiducialAcquireJobEngine(application, application.Services)
-        });
-        MapsServices.Register<IAddJobEngineService>(engines);
-        MapsServices.Register<IJobQueueIsBusyService>(new JobQueueIsBusyService(new IJobDirector[] { acquisitionDirector, processingDirector }));
+        var host = new JobQueueHost();
+        var application = host.Application;
+        var processingDirector = host.Processing;
+        var stitchingNotification = host.StitchingNotification;
 
         var project = new PerseusProject(Path.Combine(Path.GetTempPath(), "perseus-example-" + Guid.NewGuid().ToString("N")));
         application.ProjectService.Open(project);

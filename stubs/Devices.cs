@@ -1,12 +1,14 @@
 // Stand-ins for the maker's processing engines and the microscope, driven by their input: the stitch
-// manager (stitching and tile registration), the focus-stack processing service, the microscope stage and
-// the holder acquisition plug-in that "acquires" fiducial images.
+// manager (stitching and tile registration), the focus-stack processing service, the microscope stage,
+// the holder acquisition plug-in that "acquires" fiducial images and the tile acquisition plug-in that
+// "acquires" tile layers (its job creator, job manager, job and engine).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using Maps.Common.PerseusBase;
 using Maps.Common.Various;
 using Maps.Plugins.Data;
 using Maps.Plugins.DataTypes;
@@ -292,6 +294,9 @@ namespace Rendario.Applications.Perseus.Host
     {
         public bool CanRotateStage { get; set; }
 
+        /// <summary>Whether the microscope can acquire; the tile acquisition engine asks for it before it starts.</summary>
+        public bool Ready { get; set; } = true;
+
         /// <summary>The size of one camera pixel on the stage, in meters.</summary>
         public double PixelSize { get; set; } = 1e-6;
 
@@ -377,5 +382,200 @@ namespace Rendario.Applications.Perseus.Host
         public string GetPrepareDialogText(IHolderInfo holder, IFiducialInfo fiducial) => $"Prepare the acquisition of fiducial {((FiducialInfo)fiducial).Name}.";
 
         public string GetFailedDialogText(IHolderInfo holder, IFiducialInfo fiducial) => $"Fiducial {((FiducialInfo)fiducial).Name} was not found. Adjust the stage and retry.";
+    }
+
+    /// <summary>
+    /// The tile acquisition plug-in: wants a job for each of its tile layers while some tiles are not acquired,
+    /// keeps the jobs saved with the project, and acquires them through its engine.
+    /// </summary>
+    public class TileAcquisition : ITileLayerJobCreator, IJobManager
+    {
+        private readonly ProjectService projectService;
+        private readonly Dictionary<Guid, TileAcquisitionJob> saved = new Dictionary<Guid, TileAcquisitionJob>();
+
+        public TileAcquisition(Microscope microscope, ProjectService projectService, ImageDataService imageDataService)
+        {
+            this.projectService = projectService;
+            Engine = new TileAcquisitionJobEngine(microscope, projectService, imageDataService, this);
+        }
+
+        public Guid PluginGuid { get; } = Guid.NewGuid();
+        public TileAcquisitionJobEngine Engine { get; }
+
+        /// <summary>The width and height of an acquired image, in pixels.</summary>
+        public int ImageSize { get; set; } = 32;
+
+        public bool CanServe(ITileLayer tileLayer) => tileLayer.PluginGuid == PluginGuid;
+
+        public bool ShouldCreateJobForTileLayer(ITileLayer tileLayer) => !tileLayer.GetTileLayerForAdapter().AllTilesAreAcquired;
+
+        public IJob CreateJobForTileLayer(ITileLayer tileLayer) =>
+            Queue(new TileAcquisitionJob { PluginGuid = PluginGuid, DisplayName = "Acquire " + tileLayer.DisplayName, ImageBytes = (long)ImageSize * ImageSize }, tileLayer.GetTileLayerForAdapter());
+
+        public bool CanServe(IJob job) => job is TileAcquisitionJob && job.PluginGuid == PluginGuid;
+
+        public void SaveJob(IJob job) => saved[job.Guid] = (TileAcquisitionJob)job;
+
+        /// <summary>The saved job, on its layer in the current project; null when it was not saved or its layer is not there.</summary>
+        public IJob LoadJob(Guid jobGuid) =>
+            saved.TryGetValue(jobGuid, out var job) && projectService.CurrentProject.FindLayer(job.TileLayerGuid) is TileLayer layer ? Queue(job, layer) : null;
+
+        public void RemoveJob(IJob job) => saved.Remove(job.Guid);
+
+        /// <summary>Releases the tiles the job holds queued.</summary>
+        public void DisposeJob(IJob job)
+        {
+            foreach (var tile in ((TileAcquisitionJob)job).TileLayer.Tiles.Cast<TileData>().Where(tile => !tile.InProgress))
+            {
+                tile.Queued = false;
+            }
+        }
+
+        /// <summary>Puts the job on the layer and marks the tiles it will acquire as queued.</summary>
+        private static IJob Queue(TileAcquisitionJob job, TileLayer layer)
+        {
+            job.TileLayer = layer;
+            foreach (var tile in layer.Tiles.Cast<TileData>().Where(tile => !tile.Acquired))
+            {
+                tile.Queued = true;
+            }
+            return job;
+        }
+    }
+
+    /// <summary>The tile acquisition plug-in's job: the tiles of one tile layer that are not acquired yet.</summary>
+    public class TileAcquisitionJob : Job, ISingleAcquisitionJob, IPersistableJob
+    {
+        public TileLayer TileLayer { get; set; }
+        public override bool UsesMicroscope => true;
+        public Guid TileLayerGuid => TileLayer.Guid;
+
+        /// <summary>The bytes of one image at the plug-in's image size.</summary>
+        internal long ImageBytes { get; set; }
+
+        protected override TileLayer Layer => TileLayer;
+        protected override int Steps => TileLayer.Tiles.Cast<TileData>().Count(tile => !tile.Acquired);
+        protected override long UnmeasuredTileBytes => ImageBytes;
+
+        public bool Contains(Guid layerGuid) => TileLayerGuid == layerGuid;
+
+        public bool ContainsAnotherLayerExcept(Guid layerGuid) => TileLayerGuid != layerGuid;
+    }
+
+    /// <summary>
+    /// The tile acquisition plug-in's engine: on a worker, for each tile not yet acquired, moves the stage to it,
+    /// writes its image (made from the tile's position) and reports it to the image data service.
+    /// </summary>
+    public class TileAcquisitionJobEngine : IJobEngine
+    {
+        private readonly Microscope microscope;
+        private readonly ProjectService projectService;
+        private readonly ImageDataService imageDataService;
+        private readonly TileAcquisition plugin;
+        private volatile bool stopRequested;
+        private JobState state = JobState.Idle;
+
+        public TileAcquisitionJobEngine(Microscope microscope, ProjectService projectService, ImageDataService imageDataService, TileAcquisition plugin)
+        {
+            this.microscope = microscope;
+            this.projectService = projectService;
+            this.imageDataService = imageDataService;
+            this.plugin = plugin;
+        }
+
+        public event EventHandler CanStartChanged;
+        public event EventHandler StateChanged;
+        public event EventHandler ProgressChanged;
+        public event EventHandler Stopped;
+        public event EventHandler Completed;
+        public event EventHandler CurrentActivityDescriptionChanged;
+        public event EventHandler<WarningEventArgs> Warning;
+        public event EventHandler<JobErrorEventArgs> Error;
+
+        public Guid EngineGuid { get; } = Guid.NewGuid();
+        public bool UsesMicroscope => true;
+        public IJob CurrentJob { get; private set; }
+        public bool CanStart => true;
+        public bool SupportsStop => true;
+        public double Progress { get; private set; }
+        public string CurrentActivityDescription { get; private set; }
+
+        public JobState State
+        {
+            get => state;
+            private set
+            {
+                state = value;
+                StateChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        public bool CanServeJob(IJob job) => job is TileAcquisitionJob;
+
+        public bool CheckPrerequisites(IJob job, out Tuple<string, Func<bool>> errorTuple)
+        {
+            errorTuple = microscope.Ready ? null : Tuple.Create("The microscope is not ready.", new Func<bool>(() => microscope.Ready = true));
+            return microscope.Ready;
+        }
+
+        public void Start(IJob job)
+        {
+            var acquisitionJob = (TileAcquisitionJob)job;
+            CurrentJob = job;
+            stopRequested = false;
+            Progress = 0;
+            acquisitionJob.JobState = JobState.Running;
+            State = JobState.Starting;
+            System.Threading.ThreadPool.QueueUserWorkItem(o => Acquire(acquisitionJob));
+        }
+
+        public void Stop() => stopRequested = true;
+
+        private void Acquire(TileAcquisitionJob job)
+        {
+            State = JobState.Running;
+            var layer = job.TileLayer;
+            var tiles = layer.Tiles.Cast<TileData>().Where(tile => !tile.Acquired).OrderBy(tile => tile.Row).ThenBy(tile => tile.Column).ToList();
+            try
+            {
+                for (int index = 0; index < tiles.Count; index++)
+                {
+                    if (stopRequested)
+                    {
+                        End(job, JobState.Idle, () => Stopped?.Invoke(this, EventArgs.Empty));
+                        return;
+                    }
+                    var tile = tiles[index];
+                    CurrentActivityDescription = $"Acquiring tile [{tile.Column},{tile.Row}]";
+                    CurrentActivityDescriptionChanged?.Invoke(this, EventArgs.Empty);
+                    microscope.MoveTo((layer.StagePosition?.X ?? 0) + tile.Column * layer.TileHfw.GetValue(LinearUnit.Meters) * (1 - layer.OverlapHorizontal.ToDouble()),
+                        (layer.StagePosition?.Y ?? 0) + tile.Row * layer.TileVfw.GetValue(LinearUnit.Meters) * (1 - layer.OverlapVertical.ToDouble()));
+                    imageDataService.TileStarted(layer.Guid, tile.Row, tile.Column);
+                    string name = imageDataService.GetTileFilename(tile.Row, tile.Column, 0, 0, 0, null);
+                    var image = new RawImage(plugin.ImageSize, plugin.ImageSize, 8);
+                    for (int i = 0; i < image.Data.Length; i++)
+                    {
+                        image.Data[i] = (ushort)((40 * tile.Row + 20 * tile.Column + i % plugin.ImageSize + i / plugin.ImageSize) % 256);
+                    }
+                    TiffFileWriter.Write(layer.GetFullTileName(projectService.CurrentProject.FileSystemLocation, name), image);
+                    imageDataService.TileAcquired(name, layer.Guid, tile.Row, tile.Column, 0, 0, 0, null, false, null);
+                    imageDataService.TileFinished(layer.Guid, tile.Row, tile.Column);
+                    Progress = (double)(index + 1) / tiles.Count;
+                    ProgressChanged?.Invoke(this, EventArgs.Empty);
+                }
+                End(job, JobState.Completed, () => Completed?.Invoke(this, EventArgs.Empty));
+            }
+            catch (Exception exception)
+            {
+                End(job, JobState.Idle, () => Error?.Invoke(this, new JobErrorEventArgs(exception)));
+            }
+        }
+
+        private void End(TileAcquisitionJob job, JobState jobState, Action raise)
+        {
+            State = JobState.Idle;
+            job.JobState = jobState;
+            raise();
+        }
     }
 }

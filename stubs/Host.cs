@@ -50,6 +50,9 @@ namespace Rendario.Applications.Perseus.Host
             HolderAcquisition = new HolderAcquisition(Microscope);
             PluginContainer.Register(Microscope);
             PluginContainer.Register(HolderAcquisition, HolderAcquisition.PluginGuid);
+            TileAcquisition = new TileAcquisition(Microscope, ProjectService, ImageDataService);
+            PluginContainer.Register(TileAcquisition, TileAcquisition.PluginGuid);
+            PluginContainer.Register(TileAcquisition.Engine, TileAcquisition.PluginGuid);
         }
 
         public event EventHandler Closing;
@@ -68,6 +71,7 @@ namespace Rendario.Applications.Perseus.Host
         public StitchManager StitchManager { get; }
         public Microscope Microscope { get; } = new Microscope();
         public HolderAcquisition HolderAcquisition { get; }
+        public TileAcquisition TileAcquisition { get; }
 
         IProjectWatcher IPerseusApplication.ProjectWatcher => ProjectWatcher;
         IPluginContainer IPerseusApplication.PluginContainer => PluginContainer;

@@ -59,8 +59,11 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>The tile layer the job works on, if any.</summary>
         protected virtual TileLayer Layer => null;
 
-        /// <summary>The steps of a job without a tile layer, each taking the time per tile.</summary>
-        protected virtual int Steps => 1;
+        /// <summary>The steps of the job, each taking the time per tile: the layer's tiles, or one without a layer.</summary>
+        protected virtual int Steps => Layer == null ? 1 : Layer.Rows * Layer.Columns;
+
+        /// <summary>The bytes a tile counts while none of the layer's tiles is acquired.</summary>
+        protected virtual long UnmeasuredTileBytes => 0;
 
         public void OnDataSpaceNeededChanged() => DataSpaceNeededChanged?.Invoke(this, EventArgs.Empty);
 
@@ -74,16 +77,14 @@ namespace Rendario.Applications.Perseus.Project
             }
             var tiles = layer.Tiles.Cast<TileData>().ToList();
             var measured = tiles.FirstOrDefault(tile => tile.Acquired);
-            long tileBytes = measured == null ? 0 : TileBytes(layer, measured);
+            long tileBytes = measured == null ? UnmeasuredTileBytes : TileBytes(layer, measured);
             return new DataSize { Total = tiles.Count * tileBytes, Acquired = tiles.Count(tile => tile.Acquired) * tileBytes };
         }, cancellationToken);
 
-        /// <summary>Stores the tiles (or steps) still to do times the time per tile with the host's estimation service.</summary>
+        /// <summary>Stores the steps still to do times the time per tile with the host's estimation service.</summary>
         public Task EstimateTimeNeededAsync() => Task.Run(() =>
         {
-            var layer = Layer;
-            int tiles = layer == null ? Steps : layer.Rows * layer.Columns;
-            int tilesToGo = (int)Math.Ceiling(tiles * (1 - Progress));
+            int tilesToGo = (int)Math.Ceiling(Steps * (1 - Progress));
             MapsServices.GetService<JobTimeEstimationService>()?.SetJobTimeEstimation(Guid, TimeSpan.FromTicks(TimePerTile.Ticks * tilesToGo));
         });
 

@@ -18,7 +18,6 @@ namespace JobQueue.Tests
         private static (TestHost host, TileLayer source, DeepFocusJob job, List<string> events) Start(bool removePlaneFile)
         {
             var host = new TestHost();
-            host.Engines.AddJobEngine(new DeepFocusJobEngine());
             var source = host.AddTileLayer(2, 2, (row, col, plane, channel) => TestHost.Image(4, 4, (x, y) => Pixel(row, col, plane, channel, x, y)), planes: 3, channels: 2);
             if (removePlaneFile)
             {

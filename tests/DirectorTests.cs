@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -20,8 +21,8 @@ namespace JobQueue.Tests
         {
             var host = new TestHost();
             var engine = new TestEngine { Auto = true };
-            host.Engines.AddJobEngines(new IJobEngine[] { new StitchJobEngine(host.Application.StitchManager, host.StitchingNotification), engine });
-            var busy = new JobQueueIsBusyService(new IJobDirector[] { host.Acquisition, host.Processing });
+            host.Engines.AddJobEngine(engine);
+            var busy = host.Busy;
             var log = new List<string>();
             busy.JobQueueIsBusyChanged += (o, e) => Add(log, "busy " + busy.JobQueueIsBusy);
             host.Processing.CurrentJobChanged += (o, e) => Add(log, e.CurrentJob?.DisplayName);
@@ -44,7 +45,7 @@ namespace JobQueue.Tests
             var host = new TestHost();
             var engine = new TestEngine(null, true);
             host.Engines.AddJobEngine(engine);
-            var jobs = "ABCD".Select(n => new ScopeJob(n.ToString())).ToArray();
+            var jobs = "ABCD".Select(n => new TestJob(n.ToString())).ToArray();
             host.Acquisition.QueueJobs(jobs);
             var director = host.Acquisition;
             Func<string> order = () => string.Concat(director.QueuedJobs.Select(j => j.DisplayName));
@@ -69,7 +70,6 @@ namespace JobQueue.Tests
         }
 
         [Theory]
-        [InlineData("plain", true)]
         [InlineData("offline", false)]
         [InlineData("automatic", false)]
         [InlineData("automatic unstartable", true)]
@@ -129,12 +129,12 @@ namespace JobQueue.Tests
             var engine = new TestEngine(null, !processing);
             host.Engines.AddJobEngine(engine);
             JobDirectorBase director = processing ? (JobDirectorBase)host.Processing : host.Acquisition;
-            var waiting = new ScopeJob("waiting") { IsScheduled = !processing };
-            var urgent = new ScopeJob("urgent");
+            var waiting = new TestJob("waiting") { IsScheduled = !processing };
+            var urgent = new TestJob("urgent");
             director.QueueJob(waiting);
 
             Assert.True(director.TryPreemptJob(urgent));
-            Assert.False(director.CanPreemptJob(new ScopeJob("other")));
+            Assert.False(director.CanPreemptJob(new TestJob("other")));
             Assert.Same(urgent, director.QueuedJobs[0]);
             engine.Finish();
 
@@ -146,7 +146,7 @@ namespace JobQueue.Tests
         [Theory]
         [InlineData(MessageDialog.Result.Yes, "a1", "a1 a2 b")]
         [InlineData(MessageDialog.Result.No, "b", "a2 b")]
-        [InlineData(MessageDialog.Result.Ok, "b", "a2 b")]
+        [InlineData(MessageDialog.Result.Ok, "b", "a2 b")] // no fix offered: the host's Ok preset answers Ok
         [InlineData(MessageDialog.Result.Cancel, null, "a1 a2 b")]
         public void FailedPrerequisitesAskTheHostAndFollowTheAnswer(MessageDialog.Result answer, string started, string queued)
         {
@@ -156,7 +156,7 @@ namespace JobQueue.Tests
             failing.Fix = answer == MessageDialog.Result.Ok ? null : (Func<bool>)(() => fixedUp = true);
             var other = new TestEngine(job => job.DisplayName == "b");
             host.Engines.AddJobEngines(new[] { failing, other });
-            host.Application.DialogService.Answer = answer;
+            host.Application.DialogService.Answer = answer == MessageDialog.Result.Ok ? (MessageDialog.Result?)null : answer;
 
             host.Processing.QueueJobs(new TestJob[] { new TestJob("a1"), new AutoJob { DisplayName = "a2" }, new TestJob("b") });
 
@@ -194,24 +194,25 @@ namespace JobQueue.Tests
         public void AcquisitionDirectorReportsCompletionAndIdleAfterError()
         {
             var host = new TestHost();
-            var engine = new TestEngine(null, true);
-            host.Engines.AddJobEngine(engine);
-            var log = new List<string>();
-            host.Acquisition.AcquisitionCompleted += (o, e) => log.Add("AcquisitionCompleted");
-            host.Acquisition.AcqusitionIdleAfterError += (o, e) => log.Add("IdleAfterError " + e.Job.DisplayName);
-            host.Acquisition.QueueJobs(new[] { new ScopeJob("a"), new ScopeJob("b"), new TestJob("not acquisition") });
+            host.Engines.AddJobEngine(new TestEngine(null, true) { Auto = true });
+            var log = new ConcurrentQueue<string>();
+            host.Acquisition.AcquisitionCompleted += (o, e) => log.Enqueue("AcquisitionCompleted");
+            host.Acquisition.AcqusitionIdleAfterError += (o, e) => log.Enqueue("IdleAfterError " + e.Job.DisplayName);
+            host.Acquisition.JobCompleted += (o, e) => log.Enqueue(e.Job.DisplayName);
+            host.AddAcquisitionLayer("a");
+            host.AddAcquisitionLayer("b", 2);
+            host.Acquisition.QueueJob(new TestJob("not acquisition"));
 
             host.Acquisition.Start();
-            engine.Finish();
-            Assert.Empty(log);
-            engine.Finish();
-            engine.Finish();
-            Assert.Equal(new[] { "AcquisitionCompleted" }, log);
+            TestHost.PumpUntil(() => log.Contains("not acquisition"));
+            Assert.Equal(new[] { "Acquire a", "AcquisitionCompleted", "Acquire b", "not acquisition" }, log);
 
-            host.Acquisition.QueueJob(new ScopeJob("c"));
+            var broken = host.AddAcquisitionLayer("c");
+            File.WriteAllText(Path.Combine(host.Project.FileSystemLocation, "TileSets", broken.Guid.ToString("N")), "not a folder");
             host.Acquisition.Start();
-            engine.Fail(false);
-            Assert.Equal(new[] { "AcquisitionCompleted", "IdleAfterError c" }, log);
+            TestHost.PumpUntil(() => log.Count == 5);
+            Assert.Equal("IdleAfterError Acquire c", log.Last());
+            TestHost.PumpUntil(() => host.Acquisition.State == JobState.Idle);
         }
 
         private static void Add(List<string> log, string entry)

@@ -157,8 +157,7 @@ namespace JobQueue.Tests
         private static (TestHost, TileLayer, GridDetectionJobEngine) GridLayer(Func<int, int, int> global)
         {
             var host = new TestHost();
-            var engine = new GridDetectionJobEngine(host.Application.ProjectService, host.Application.GridDetectionService);
-            host.Engines.AddJobEngine(engine);
+            var engine = host.Engine<GridDetectionJobEngine>();
             var layer = host.AddTileLayer(1, 2, (row, col, plane, channel) => TestHost.Image(200, 100, (x, y) => global(x + 180 * col, y)));
             layer.TileHfw = Microns(200);
             layer.TileVfw = Microns(100);

@@ -23,7 +23,6 @@ namespace JobQueue.Tests
 
         public HolderFiducialJobTests()
         {
-            host.Engines.AddJobEngine(new HolderFiducialAcquireJobEngine(host.Application, host.Application.Services));
             host.Project.GetCurrentLayerGroup().Layers.Add(holder);
             a = Fiducial("A", 1);
             b = Fiducial("B", 2);

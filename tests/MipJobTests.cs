@@ -20,9 +20,6 @@ namespace JobQueue.Tests
         private static (TestHost host, TileLayer source, MipJob job, List<string> events, GridCopier copier) Run(ProjectionTechnique technique, bool inverse, params int[] planes)
         {
             var host = new TestHost();
-            var engine = new MipJobEngine();
-            engine.Initialize(host.Application.PluginContainer);
-            host.Engines.AddJobEngine(engine);
             var source = host.AddTileLayer(2, 1, (row, col, plane, channel) => TestHost.Image(3, 2, (x, y) => Pixel(row, plane, x, y), 16), planes: 3);
             source.PluginGuid = Guid.NewGuid();
             var copier = new GridCopier();

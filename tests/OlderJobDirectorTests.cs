@@ -1,6 +1,7 @@
-using System.Collections.Generic;
-using System.IO;
+using System.Collections.Concurrent;
+using System.Linq;
 using Maps.Common.PerseusBase;
+using Rendario.Applications.Perseus.Host;
 using Rendario.Applications.Perseus.JobDirector;
 using Rendario.Applications.Perseus.Project;
 using Xunit;
@@ -9,25 +10,47 @@ namespace JobQueue.Tests
 {
     public class OlderJobDirectorTests
     {
-        [Fact]
-        public void OlderDirectorTakesPluginEnginesAndRunsItsQueueWhenStarted()
+        private readonly TestHost host = new TestHost();
+        private readonly JobDirector director;
+
+        public OlderJobDirectorTests()
         {
-            var host = new TestHost();
-            host.Application.PluginContainer.Register(new StitchJobEngine(host.Application.StitchManager, host.StitchingNotification));
-            var director = new JobDirector(host.Application);
+            director = new JobDirector(host.Application); // subscribes last: its QueuedJobs are the ones the project keeps
             director.Initialize();
-            var layer = host.AddTileLayer(1, 2, (r, c, p, ch) => TestHost.Image(4, 4, (x, y) => 7));
-            var log = new List<string>();
-            director.JobCompleted += (o, e) => log.Add(e.Job.DisplayName);
-            director.Completed += (o, e) => log.Add("Completed");
-            director.QueueJobs(new[] { new StitchJob { DisplayName = "a", TileLayer = layer, TargetFilename = "a.tif" }, new StitchJob { DisplayName = "b", TileLayer = layer, TargetFilename = "b.tif" } });
+        }
+
+        [Fact]
+        public void OlderDirectorTakesThePluginsEngineAndAcquiresItsLayersWhenStarted()
+        {
+            var log = new ConcurrentQueue<string>();
+            director.JobCompleted += (o, e) => log.Enqueue(e.Job.DisplayName);
+            director.Completed += (o, e) => log.Enqueue("Completed");
+            TileLayer a = host.AddAcquisitionLayer("a"), b = host.AddAcquisitionLayer("b", 2);
 
             director.Start();
             TestHost.PumpUntil(() => log.Contains("Completed"));
 
-            Assert.Equal(new[] { "a", "b", "Completed" }, log);
-            Assert.True(File.Exists(Path.Combine(host.Project.FileSystemLocation, "b.tif")));
+            Assert.Equal(new[] { "Acquire a", "Acquire b", "Completed" }, log);
+            Assert.True(a.AllTilesAreAcquired && b.AllTilesAreAcquired);
             Assert.Equal(JobState.Idle, director.State);
+        }
+
+        [Fact]
+        public void OlderDirectorSavesAllButCompletedJobsThroughThePlugin()
+        {
+            var plugin = host.Application.TileAcquisition;
+            for (int i = 0; i < 3; i++)
+            {
+                host.AddAcquisitionLayer();
+            }
+            var jobs = director.QueuedJobs.Cast<TileAcquisitionJob>().ToArray();
+            jobs[1].JobState = JobState.Completed;
+            jobs[2].JobState = JobState.UnStartable;
+
+            host.Application.ProjectService.Save();
+
+            Assert.Equal(new IJob[] { jobs[0], null, jobs[2] }, jobs.Select(job => plugin.LoadJob(job.Guid)));
+            Assert.Equal(new[] { jobs[0].Guid, jobs[2].Guid }, host.Project.QueuedJobs.Select(job => job.Guid));
         }
     }
 }

@@ -21,14 +21,6 @@ namespace JobQueue.Tests
         public OfflineJob() : base("offline") { }
     }
 
-    public class ScopeJob : TestJob, IAcquisitionJob
-    {
-        public ScopeJob(string name) : base(name) { }
-        public override bool UsesMicroscope => true;
-        public bool Contains(Guid layerGuid) => false;
-        public bool ContainsAnotherLayerExcept(Guid layerGuid) => false;
-    }
-
     // A plug-in's engine the test drives: Finish, Fail, Halt end its job; Auto finishes on a worker.
     public class TestEngine : IJobEngine
     {

@@ -1,98 +1,109 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Data;
-using Maps.Plugins.Interfaces;
+using Rendario.Applications.Perseus.Host;
 using Rendario.Applications.Perseus.JobDirector;
 using Rendario.Applications.Perseus.Project;
 using Xunit;
 
 namespace JobQueue.Tests
 {
-    /// <summary>The directors with the project: queue kept with it, layers followed, acquisition requests.</summary>
+    /// <summary>The directors with the project and the host's tile acquisition plug-in: queue kept with the project, layers followed, acquisition requests.</summary>
     public class ProjectQueueTests
     {
-        private static readonly Guid Plugin = Guid.NewGuid();
         private readonly TestHost host = new TestHost();
-        private readonly TestEngine engine = new TestEngine(job => job is AcqJob, true) { Stops = false };
-        private readonly Manager manager = new Manager();
-        private readonly Creator creator = new Creator();
+        private readonly ManualResetEventSlim held = new ManualResetEventSlim(), go = new ManualResetEventSlim();
 
-        public ProjectQueueTests()
+        private TileAcquisition Plugin => host.Application.TileAcquisition;
+
+        [Fact]
+        public void LayerWithTilesToAcquireGetsTheJobThatAcquiresThemWhenStarted()
         {
-            host.Engines.AddJobEngine(engine);
-            host.Acquisition.AddJobManager(manager);
-            host.Processing.AddJobManager(manager);
-            host.Application.PluginContainer.Register(creator, Plugin);
+            var layer = host.AddAcquisitionLayer("L", 2);
+            var events = new ConcurrentQueue<string>();
+            host.Acquisition.JobCompleted += (o, e) => events.Enqueue("JobCompleted " + e.Job.DisplayName);
+            host.Acquisition.Completed += (o, e) => events.Enqueue("Completed");
+            Assert.Same(layer, host.JobOf(layer).TileLayer);
+
+            host.Acquisition.Start();
+            TestHost.PumpUntil(() => events.Contains("Completed"));
+
+            Assert.Equal(new[] { "JobCompleted Acquire L", "Completed" }, events);
+            Assert.True(layer.AllTilesAreAcquired);
+            Assert.Equal(JobState.Completed, Assert.Single(host.Acquisition.QueuedJobs).JobState);
         }
 
         [Fact]
-        public void SavingStoresPersistableJobsThroughTheManagerAndDescriptorsPerDirector()
+        public void SavingStoresPersistableJobsThroughThePluginAndDescriptorsPerDirector()
         {
-            host.Processing.AddJobEngine(engine);
-            var kept = new AcqJob(Guid.NewGuid()) { DisplayName = "kept" };
-            host.Acquisition.QueueJobs(new IJob[] { kept, new AcqJob(Guid.NewGuid()) { JobState = JobState.UnStartable } });
-            var processing = new AcqJob(Guid.NewGuid()) { IsScheduled = false };
-            host.Processing.QueueJob(processing);
+            var jobs = new[] { host.AddAcquisitionLayer("kept"), host.AddAcquisitionLayer(), host.AddAcquisitionLayer() }.Select(host.JobOf).ToArray();
+            jobs[1].JobState = JobState.UnStartable;
+            host.Acquisition.DequeueJob(jobs[2]);
+            jobs[2].IsScheduled = false;
+            host.Processing.AddJobEngine(Plugin.Engine);
+            host.Processing.QueueJob(jobs[2]);
 
             host.Application.ProjectService.Save();
 
-            Assert.Equal(new IJob[] { kept, processing }, manager.Saved);
+            Assert.Equal(new IJob[] { jobs[0], null, jobs[2] }, jobs.Select(job => Plugin.LoadJob(job.Guid)));
             var descriptor = Assert.IsType<QueuedJob>(Assert.Single(host.Project.QueuedJobs));
-            Assert.Equal((kept.Guid, (Guid?)Plugin, "kept"), (descriptor.Guid, descriptor.PluginGuid, descriptor.DisplayName));
-            Assert.Equal(processing.Guid, Assert.Single(host.Project.ProcessingQueuedJobs).Guid);
+            Assert.Equal((jobs[0].Guid, (Guid?)Plugin.PluginGuid, "Acquire kept"), (descriptor.Guid, descriptor.PluginGuid, descriptor.DisplayName));
+            Assert.Equal(jobs[2].Guid, Assert.Single(host.Project.ProcessingQueuedJobs).Guid);
         }
 
         [Fact]
-        public void OpeningAProjectClearsTheOldQueueAndLoadsItsJobsThroughThePlugins()
+        public void OpeningAProjectDisposesTheOldQueueAndLoadsItsJobsThroughThePlugins()
         {
-            var old = new AcqJob(Guid.NewGuid());
-            host.Acquisition.QueueJob(old);
+            var old = host.AddAcquisitionLayer();
             var next = new PerseusProject(host.Project.FileSystemLocation + "-next");
             TileLayer loadedLayer = Layer(next), freshLayer = Layer(next);
-            var loaded = new AcqJob(loadedLayer.Guid);
-            manager.Store[loaded.Guid] = loaded;
-            var foreign = new QueuedJob(new AcqJob(Guid.NewGuid()) { PluginGuid = Guid.NewGuid() });
-            var unservable = new StitchJob { PluginGuid = Plugin };
-            manager.Store[unservable.Guid] = unservable;
-            next.QueuedJobs = new List<IJob> { new QueuedJob(loaded), foreign, new QueuedJob(unservable) };
+            var loaded = Plugin.CreateJobForTileLayer(loadedLayer.CreateAdapter());
+            var layerGone = Plugin.CreateJobForTileLayer(new TileLayer("gone", 1, 1).CreateAdapter());
+            Plugin.SaveJob(loaded);
+            Plugin.SaveJob(layerGone);
+            var foreign = new QueuedJob(new StitchJob { PluginGuid = Guid.NewGuid() });
+            next.QueuedJobs = new List<IJob> { new QueuedJob(loaded), foreign, new QueuedJob(layerGone) };
 
             host.Application.ProjectService.Open(next);
 
-            Assert.Equal(new IJob[] { old }, manager.Disposed);
+            Assert.False(old.Tiles[0, 0].Queued);
             var queue = host.Acquisition.QueuedJobs;
             Assert.Same(loaded, queue[0]);
             Assert.All(new[] { queue[1], queue[2] }, job => Assert.IsType<QueuedJob>(job));
-            Assert.Equal(freshLayer.Guid, ((AcqJob)Assert.Single(creator.Created)).TileLayerGuid);
-            Assert.Equal(new[] { loaded.Guid, foreign.Guid, unservable.Guid, creator.Created[0].Guid }, queue.Select(job => job.Guid));
+            Assert.Equal(new[] { loaded.Guid, foreign.Guid, layerGone.Guid }, queue.Take(3).Select(job => job.Guid));
+            Assert.Same(freshLayer, ((TileAcquisitionJob)queue[3]).TileLayer);
             Assert.Empty(host.Processing.QueuedJobs);
         }
 
         [Fact]
         public void ClosingDisposesQueuedJobsAndRemovesUnstartableOnes()
         {
-            var idle = new AcqJob(Guid.NewGuid());
-            var unstartable = new AcqJob(Guid.NewGuid()) { JobState = JobState.UnStartable };
-            host.Acquisition.QueueJobs(new IJob[] { idle, unstartable });
+            TileLayer idle = host.AddAcquisitionLayer(), unstartable = host.AddAcquisitionLayer();
+            TileAcquisitionJob idleJob = host.JobOf(idle), unstartableJob = host.JobOf(unstartable);
+            host.Application.ProjectService.Save();
+            unstartableJob.JobState = JobState.UnStartable;
 
             host.Application.Close();
 
-            Assert.Equal(new IJob[] { idle }, manager.Disposed);
-            Assert.Equal(new IJob[] { unstartable }, manager.Removed);
+            Assert.False(idle.Tiles[0, 0].Queued);
+            Assert.True(unstartable.Tiles[0, 0].Queued);
+            Assert.Same(idleJob, Plugin.LoadJob(idleJob.Guid));
+            Assert.Null(Plugin.LoadJob(unstartableJob.Guid));
         }
 
         [Theory]
-        [InlineData(false, false, true, true, 1)]
-        [InlineData(true, false, true, true, 0)]   // generated layer
-        [InlineData(false, true, true, true, 0)]   // no creator serves the layer's plug-in
-        [InlineData(false, false, false, true, 0)] // the creator wants no job
-        [InlineData(false, false, true, false, 0)] // no engine serves the job made
-        public void AddedTileLayerGetsTheJobItsPluginCreates(bool generated, bool otherPlugin, bool wanted, bool servable, int jobs)
+        [InlineData(false, false, false, 1)]
+        [InlineData(true, false, false, 0)]  // generated layer
+        [InlineData(false, true, false, 0)]  // no creator serves the layer's plug-in
+        [InlineData(false, false, true, 0)]  // all tiles acquired: the plug-in wants no job
+        public void AddedTileLayerGetsTheJobItsPluginCreates(bool generated, bool otherPlugin, bool acquired, int jobs)
         {
-            creator.Wanted = wanted;
-            creator.Make = servable ? creator.Make : guid => new QueuedJob(new AcqJob(guid));
-            var layer = new TileLayer("L", 1, 1) { PluginGuid = otherPlugin ? Guid.NewGuid() : Plugin, IsGeneratedLayer = generated };
+            var layer = new TileLayer("L", 1, 1) { PluginGuid = otherPlugin ? Guid.NewGuid() : Plugin.PluginGuid, IsGeneratedLayer = generated };
+            layer.Tiles[0, 0].Acquired = acquired;
 
             host.Project.GetCurrentLayerGroup().Layers.Add(layer);
 
@@ -101,69 +112,72 @@ namespace JobQueue.Tests
         }
 
         [Fact]
-        public void RemovedLayerTakesAwayTheJobsHoldingOnlyItButNotTheRunningOne()
+        public void RemovedLayerTakesAwayItsJobButNotTheRunningOne()
         {
-            TileLayer first = Layer(), second = Layer();
-            host.Acquisition.Start();
-            var both = new AcqJob(first.Guid, second.Guid);
-            var onlyFirst = new AcqJob(first.Guid);
-            host.Acquisition.QueueJobs(new IJob[] { both, onlyFirst });
+            TileLayer running = host.AddAcquisitionLayer(), waiting = host.AddAcquisitionLayer();
+            var runningJob = host.JobOf(running);
+            StartAndHold(host.Acquisition.Start);
 
-            host.Project.GetCurrentLayerGroup().Layers.Remove(first);
+            host.Project.GetCurrentLayerGroup().Layers.Remove(running);
+            host.Project.GetCurrentLayerGroup().Layers.Remove(waiting);
 
-            Assert.Equal(new[] { creator.Created[0] }, engine.Started);
-            Assert.Equal(new[] { creator.Created[0], creator.Created[1], both }, host.Acquisition.QueuedJobs);
-            Assert.Equal(new IJob[] { onlyFirst }, manager.Removed);
+            Assert.Equal(new IJob[] { runningJob }, host.Acquisition.QueuedJobs);
+            Release();
         }
 
         [Fact]
         public void LayerLosesItsJobWhenAllTilesAreAcquiredAndGetsOneWhenATileIsNot()
         {
-            var tiles = Layer(2).Tiles.Cast<TileData>().ToList();
+            var layer = host.AddAcquisitionLayer("L", 2);
+            var first = host.JobOf(layer);
+            var tiles = layer.Tiles.Cast<TileData>().ToList();
 
             tiles.ForEach(tile => tile.Acquired = true);
             Assert.Empty(host.Acquisition.QueuedJobs);
-            Assert.Equal(new[] { creator.Created[0] }, manager.Disposed);
+            Assert.All(tiles, tile => Assert.False(tile.Queued));
 
             tiles[1].Acquired = false;
-            Assert.Equal(new[] { creator.Created[1] }, host.Acquisition.QueuedJobs);
+            Assert.NotSame(first, Assert.Single(host.Acquisition.QueuedJobs));
+            Assert.Same(layer, host.JobOf(layer).TileLayer);
         }
 
         [Fact]
         public void ResetLayerGetsAJobAndItsJobsRemainingTimeIsReset()
         {
-            var layer = Layer();
-            var running = creator.Created[0];
+            var layer = host.AddAcquisitionLayer("L", 2);
+            var running = host.JobOf(layer);
             var times = host.Application.TimeEstimationService;
             times.SetJobTimeEstimation(running.Guid, TimeSpan.FromHours(1));
-            host.Acquisition.Start();
-            engine.Report(0.5);
+            StartAndHold(host.Acquisition.Start, "Acquiring tile [1,0]");
             Assert.True(times.GetTimeRemaining(running.Guid) < TimeSpan.FromHours(1));
 
             host.Application.ProjectWatcher.ResetTileLayer(layer);
 
-            Assert.Equal(new[] { running, creator.Created[1] }, host.Acquisition.QueuedJobs);
+            Assert.Equal(2, host.Acquisition.QueuedJobs.Count);
+            Assert.Same(running, host.Acquisition.QueuedJobs[0]);
             Assert.Equal(TimeSpan.FromHours(1), times.GetTimeRemaining(running.Guid));
+            Release();
         }
 
         [Fact]
         public void RequestAcquisitionPutsTheLayersStartableJobsFirstInTheGivenOrderAndStarts()
         {
-            var layers = new[] { Layer(), Layer(), Layer(), Layer() };
-            var jobs = creator.Created;
-            ((Job)jobs[1]).CanBeStarted = false;
+            var layers = Enumerable.Range(0, 4).Select(i => host.AddAcquisitionLayer()).ToArray();
+            var jobs = layers.Select(host.JobOf).ToArray();
+            jobs[1].CanBeStarted = false;
 
-            host.Acquisition.RequestAcquisition(new[] { layers[3].Guid, layers[1].Guid, layers[2].Guid });
+            StartAndHold(() => host.Acquisition.RequestAcquisition(new[] { layers[3].Guid, layers[1].Guid, layers[2].Guid }));
 
-            Assert.Equal(new[] { jobs[3], jobs[2], jobs[0], jobs[1] }, host.Acquisition.QueuedJobs);
-            Assert.Equal(new[] { jobs[3] }, engine.Started);
+            Assert.Equal(new IJob[] { jobs[3], jobs[2], jobs[0], jobs[1] }, host.Acquisition.QueuedJobs);
+            Assert.Same(jobs[3], host.Acquisition.CurrentJob);
+            Release();
         }
 
         [Fact]
         public void RequestDequeueAndRequestQueueUnscheduleAndRescheduleTheLayersJobs()
         {
-            TileLayer first = Layer(), second = Layer();
-            IJob firstJob = creator.Created[0], secondJob = creator.Created[1];
+            TileLayer first = host.AddAcquisitionLayer(), second = host.AddAcquisitionLayer();
+            IJob firstJob = host.JobOf(first), secondJob = host.JobOf(second);
 
             host.Acquisition.RequestDequeue(new[] { first.Guid, second.Guid, Guid.NewGuid() });
             Assert.False(firstJob.IsScheduled || secondJob.IsScheduled || host.Acquisition.CanStart);
@@ -177,90 +191,49 @@ namespace JobQueue.Tests
         [Fact]
         public void MarkAsDoneFreesQueuedUnacquiredTilesAndCompletesTheLayersJob()
         {
-            var layer = Layer(2);
+            var layer = host.AddAcquisitionLayer("L", 2);
+            var job = host.JobOf(layer);
             host.Acquisition.RequestDequeue(new[] { layer.Guid });
             TileData acquired = layer.Tiles[0, 0], missing = layer.Tiles[1, 0];
-            acquired.Acquired = acquired.Queued = acquired.InProgress = missing.Queued = missing.InProgress = true;
+            acquired.Acquired = acquired.InProgress = missing.InProgress = true;
             var completed = new List<IJob>();
             host.Acquisition.JobCompleted += (o, e) => completed.Add(e.Job);
 
             host.Acquisition.MarkAsDone(layer.CreateAdapter());
             host.Acquisition.MarkAsDone(new TileLayer("no job", 1, 1).CreateAdapter());
 
-            Assert.Equal(new[] { creator.Created[0] }, completed);
+            Assert.Equal(new IJob[] { job }, completed);
             Assert.True(acquired.Queued && acquired.InProgress);
             Assert.False(missing.Queued || missing.InProgress);
         }
 
-        [Fact]
-        public void OlderDirectorTakesEnginesAndManagersFromPluginsAndSavesAllButCompletedJobs()
+        /// <summary>Starts the acquisition and holds its engine's worker at the tile named until <see cref="Release"/>.</summary>
+        private void StartAndHold(Action start, string activity = "Acquiring tile [0,0]")
         {
-            var director = new JobDirector(host.Application); // subscribes last: its QueuedJobs are the ones kept
-            host.Application.PluginContainer.Register(engine, Plugin);
-            host.Application.PluginContainer.Register(manager, Plugin);
-            director.Initialize();
-            var idle = new AcqJob(Guid.NewGuid());
-            var unstartable = new AcqJob(Guid.NewGuid()) { JobState = JobState.UnStartable };
-            director.QueueJobs(new IJob[] { idle, new AcqJob(Guid.NewGuid()) { JobState = JobState.Completed }, unstartable });
-
-            host.Application.ProjectService.Save();
-
-            Assert.Equal(new IJob[] { idle, unstartable }, manager.Saved);
-            Assert.Equal(new[] { idle.Guid, unstartable.Guid }, host.Project.QueuedJobs.Select(job => job.Guid));
+            host.Acquisition.CurrentActivityDescriptionChanged += (o, e) =>
+            {
+                if (host.Acquisition.CurrentActivityDescription == activity)
+                {
+                    held.Set();
+                    go.Wait();
+                }
+            };
+            start();
+            Assert.True(held.Wait(20000));
         }
 
-        private TileLayer Layer(int tiles = 1) => Layer(host.Project, tiles);
-
-        private static TileLayer Layer(PerseusProject project, int tiles = 1)
+        /// <summary>Lets the held engine go on and waits until the director is idle.</summary>
+        private void Release()
         {
-            var layer = new TileLayer("L", 1, tiles) { PluginGuid = Plugin };
+            go.Set();
+            TestHost.PumpUntil(() => host.Acquisition.State == JobState.Idle);
+        }
+
+        private TileLayer Layer(PerseusProject project)
+        {
+            var layer = new TileLayer("L", 1, 1) { PluginGuid = Plugin.PluginGuid };
             project.GetCurrentLayerGroup().Layers.Add(layer);
             return layer;
-        }
-
-        /// <summary>A plug-in's acquisition job over one or more tile layers.</summary>
-        private class AcqJob : Job, ISingleAcquisitionJob, IPersistableJob
-        {
-            private readonly Guid[] layers;
-
-            public AcqJob(params Guid[] layers)
-            {
-                this.layers = layers;
-                PluginGuid = Plugin;
-            }
-
-            public override bool UsesMicroscope => true;
-            public Guid TileLayerGuid => layers[0];
-            public bool Contains(Guid layerGuid) => layers.Contains(layerGuid);
-            public bool ContainsAnotherLayerExcept(Guid layerGuid) => layers.Any(guid => guid != layerGuid);
-        }
-
-        private class Manager : IJobManager
-        {
-            public Dictionary<Guid, IJob> Store { get; } = new Dictionary<Guid, IJob>();
-            public List<IJob> Saved { get; } = new List<IJob>();
-            public List<IJob> Removed { get; } = new List<IJob>();
-            public List<IJob> Disposed { get; } = new List<IJob>();
-            public Guid PluginGuid => Plugin;
-            public IJob LoadJob(Guid jobGuid) => Store.TryGetValue(jobGuid, out var job) ? job : null;
-            public bool CanServe(IJob job) => job.PluginGuid == Plugin;
-            public void SaveJob(IJob job) => Saved.Add(job);
-            public void RemoveJob(IJob job) => Removed.Add(job);
-            public void DisposeJob(IJob job) => Disposed.Add(job);
-        }
-
-        private class Creator : ITileLayerJobCreator
-        {
-            public bool Wanted { get; set; } = true;
-            public Func<Guid, IJob> Make { get; set; } = guid => new AcqJob(guid);
-            public List<IJob> Created { get; } = new List<IJob>();
-            public bool CanServe(ITileLayer tileLayer) => tileLayer.PluginGuid == Plugin;
-            public bool ShouldCreateJobForTileLayer(ITileLayer tileLayer) => Wanted;
-            public IJob CreateJobForTileLayer(ITileLayer tileLayer)
-            {
-                Created.Add(Make(tileLayer.Guid));
-                return Created.Last();
-            }
         }
     }
 }

@@ -14,7 +14,6 @@ namespace JobQueue.Tests
         private static TestHost Setup(ConcurrentQueue<string> events)
         {
             var host = new TestHost();
-            host.Engines.AddJobEngine(new RegistrationJobEngine(host.Application.StitchManager, host.Application.ProjectService));
             host.Processing.JobCompleted += (o, e) => events.Enqueue("JobCompleted " + e.Job.DisplayName);
             host.Processing.JobStopped += (o, e) => events.Enqueue("JobStopped " + e.Job.DisplayName);
             host.Processing.Error += (o, e) => events.Enqueue("Error " + e.GetException().Message + " / " + e.GetException().InnerException?.Message);
@@ -32,7 +31,6 @@ namespace JobQueue.Tests
         {
             var events = new ConcurrentQueue<string>();
             var host = Setup(events);
-            host.Engines.AddJobEngine(new StitchJobEngine(host.Application.StitchManager, host.StitchingNotification));
             // 24-pixel tiles cut from one image on an 18-pixel grid (25% overlap); tile [1,1] lies 2 pixels right and 1 up of it
             (int X, int Y) Cut(int row, int col) => row == 1 && col == 1 ? (20, 17) : (col * 18, row * 18);
             var layer = host.AddTileLayer(2, 2, (row, col, plane, channel) => TestHost.Image(24, 24, (x, y) => Texture(Cut(row, col).X + x, Cut(row, col).Y + y)), channels: 2);

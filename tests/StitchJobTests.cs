@@ -18,7 +18,6 @@ namespace JobQueue.Tests
         private static (TestHost, TileLayer) Setup(int rows = 2, int columns = 3)
         {
             var host = new TestHost();
-            host.Engines.AddJobEngine(new StitchJobEngine(host.Application.StitchManager, host.StitchingNotification));
             var layer = host.AddTileLayer(rows, columns, (row, col, plane, channel) => TestHost.Image(8, 8, (x, y) => 10 * row + col + 1));
             layer.OverlapHorizontal = layer.OverlapVertical = new Percentage(25);
             return (host, layer);

@@ -1,9 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
-using Maps.Common.Services;
+using Maps.Common.PerseusBase;
 using Maps.Plugins.Interfaces.Services;
 using Rendario.Applications.Perseus.Host;
 using Rendario.Applications.Perseus.Interfaces;
@@ -18,29 +19,28 @@ using Xunit;
 
 namespace JobQueue.Tests
 {
-    /// <summary>The host's part, as the example does it: the application, both directors and a project in a temporary folder.</summary>
-    internal sealed class TestHost
+    /// <summary>The host as the example joins it, with a project in a temporary folder.</summary>
+    internal sealed class TestHost : JobQueueHost
     {
         public TestHost()
         {
-            Application = new PerseusApplication();
-            Acquisition = new AcquisitionJobDirector(Application);
-            Processing = new ProcessingJobDirector(Application);
-            Acquisition.Initialize();
-            Processing.Initialize();
-            Engines = new AddJobEngineService(Acquisition, Processing);
-            MapsServices.Register<ICoreStitchingNotificationService>(StitchingNotification);
-            MapsServices.Register<IStitchingNotificationService>(StitchingNotification);
             Project = new PerseusProject(Path.Combine(Path.GetTempPath(), "jobqueue-tests", Guid.NewGuid().ToString("N")));
             Application.ProjectService.Open(Project);
         }
 
-        public PerseusApplication Application { get; }
-        public AcquisitionJobDirector Acquisition { get; }
-        public ProcessingJobDirector Processing { get; }
-        public AddJobEngineService Engines { get; }
-        public StitchingNotificationService StitchingNotification { get; } = new StitchingNotificationService();
         public PerseusProject Project { get; }
+
+        public T Engine<T>() => JobEngines.OfType<T>().Single();
+
+        /// <summary>A tile layer of the host's tile acquisition plug-in, no tile acquired, added to the project: the acquisition director queues its job.</summary>
+        public TileLayer AddAcquisitionLayer(string name = "L", int columns = 1)
+        {
+            var layer = new TileLayer(name, 1, columns) { PluginGuid = Application.TileAcquisition.PluginGuid };
+            Project.GetCurrentLayerGroup().Layers.Add(layer);
+            return layer;
+        }
+
+        public TileAcquisitionJob JobOf(TileLayer layer) => (TileAcquisitionJob)Acquisition.GetJobFromLayer<IAcquisitionJob>(layer.Guid, true);
 
         /// <summary>A tile layer whose tiles are TIFF files made by <paramref name="image"/>(row, column, plane, channel), added to the project.</summary>
         public TileLayer AddTileLayer(int rows, int columns, Func<int, int, int, int, RawImage> image, int planes = 1, int channels = 1, string name = "Tiles")

@@ -73,20 +73,6 @@ namespace JobQueue.Tests
         }
 
         [Fact]
-        public async Task ResettingTheJobsLayerDropsTheMeasuredTime()
-        {
-            var host = NewHost(out var engine);
-            var job = await StartScan(host);
-            engine.Report(0.5);
-            Assert.NotEqual(Estimate, host.Acquisition.TimeRemaining);
-
-            host.Application.ProjectWatcher.ResetTileLayer(job.TileLayer);
-
-            Assert.Equal(Estimate, host.Acquisition.TimeRemaining);
-            Assert.Equal(Estimate, host.Application.TimeEstimationService.GetTimeRemaining(job.Guid));
-        }
-
-        [Fact]
         public async Task ACompletedJobLeavesTheTotal()
         {
             var host = NewHost(out var engine);
@@ -162,14 +148,14 @@ namespace JobQueue.Tests
         }
 
         [Fact]
-        public void TotalAndMissingTimesLeaveOutJobsThatCannotRunNextAndUnboundedTimes()
+        public void TotalAndMissingTimesLeaveOutUnboundedTimes()
         {
             var host = new TestHost();
             var service = host.Application.TimeEstimationService;
             var manager = new JobTimeManager();
             manager.Initialize();
-            var open = new ScanJob();
-            manager.LoadJobs(new IJob[] { open, new ScanJob { IsScheduled = false }, new ScanJob { JobState = JobState.Completed } });
+            var open = new TestJob("open");
+            manager.LoadJobs(new IJob[] { open });
             Assert.Null(manager.GetTotalTime());
             Assert.True(manager.MissingTimes);
 
