@@ -373,7 +373,7 @@ namespace Rendario.Applications.Perseus.Host
                 return new FiducialAcquisitionInfo
                 {
                     FilePath = file,
-                    FOV = new SizeLengthValue { Width = new LengthValue(image.Width * microscope.PixelSize), Height = new LengthValue(image.Height * microscope.PixelSize) },
+                    FOV = new SizeLengthValue { Width = new LengthValue(image.Width * microscope.PixelSize) },
                     StagePosition = stage
                 };
             }

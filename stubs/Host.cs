@@ -337,9 +337,7 @@ namespace Rendario.Applications.Perseus.Host
 
     public class HistogramService : IHistogramService
     {
-        public Dictionary<Guid, Histogram> Histograms { get; } = new Dictionary<Guid, Histogram>();
-
-        public void RegisterHistogram(Guid channelGuid, Histogram histogram) => Histograms[channelGuid] = histogram;
+        public void RegisterHistogram(Guid channelGuid, Histogram histogram) { }
     }
 
     /// <summary>Keeps the time estimate and the remaining time of each job, and the remaining-time flag of each plug-in.</summary>
@@ -369,12 +367,10 @@ namespace Rendario.Applications.Perseus.Host
         public TimeSpan? GetTimeRemaining(Guid jobGuid) => remaining.TryGetValue(jobGuid, out var time) ? time : (TimeSpan?)null;
     }
 
-    /// <summary>The image pyramids of the project's pyramid layers, as the host registered them.</summary>
+    /// <summary>The image pyramids of the project's pyramid layers; nothing registers one here, so there are none.</summary>
     public class ImagePyramidManagerService : IImagePyramidManager
     {
         private readonly Dictionary<Guid, (ImagePyramid pyramid, ITileImageProvider provider)> pyramids = new Dictionary<Guid, (ImagePyramid, ITileImageProvider)>();
-
-        public void Register(Guid layerGuid, ImagePyramid pyramid, ITileImageProvider provider) => pyramids[layerGuid] = (pyramid, provider);
 
         public ImagePyramid Get(Guid layerGuid) => pyramids[layerGuid].pyramid;
 

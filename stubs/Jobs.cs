@@ -119,8 +119,6 @@ namespace Rendario.Applications.Perseus.Project
 
     public class StitchJob : Job
     {
-        public event EventHandler Completed;
-
         public TileLayer TileLayer { get; set; }
         public string ErrorMessage { get; set; }
         public bool BlendTiles { get; set; }
@@ -143,7 +141,7 @@ namespace Rendario.Applications.Perseus.Project
 
         protected override TileLayer Layer => TileLayer;
 
-        public void OnCompleted() => Completed?.Invoke(this, EventArgs.Empty);
+        public void OnCompleted() { }
     }
 
     public class RegistrationJob : Job
@@ -239,14 +237,9 @@ namespace Rendario.Applications.Perseus.Project
         public PointLength ExpectedLocation { get; }
         public bool IsLocationExpected { get; set; }
         public bool PromptForUser { get; set; }
-        public Quantity RequiredStageAngle { get; set; }
-        public object DefinedAcquisitionParameters { get; set; }
-        public object CalibratedAcquisitionParameters { get; set; }
         public string DataDirectoryName => "Fiducial " + Name;
         public string DataTargetDirectoryName => "Target";
 
-        public PointLength TargetLocation { get; private set; }
-        public Quantity TargetAngle { get; private set; }
         public ImageLayer TargetImageLayer { get; private set; }
 
         /// <summary>Where the reference image lies in the target image, in pixels from the centre.</summary>
@@ -271,15 +264,13 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>A new target: the earlier match no longer applies.</summary>
         public void SetTarget(PointLength location, object acquisitionParameters, Quantity angle, ImageLayer imageLayer)
         {
-            TargetLocation = location;
-            TargetAngle = angle;
             TargetImageLayer = imageLayer;
             TargetLocationOffset = null;
         }
 
         public void SetTargetLocationOffset(Point? offset) => TargetLocationOffset = offset;
 
-        public Quantity GetRequiredAcquisitionStageAngle() => RequiredStageAngle;
+        public Quantity GetRequiredAcquisitionStageAngle() => null;
 
         /// <summary>The expected location turned by the stage angle.</summary>
         public PointLength GetExpectedStageLocation(Quantity stageAngle)
@@ -298,9 +289,9 @@ namespace Rendario.Applications.Perseus.Project
             }
         }
 
-        public object GetDefinedAcquisitionParameters() => DefinedAcquisitionParameters;
+        public object GetDefinedAcquisitionParameters() => null;
 
-        public object GetCalibratedAcquisitionParameters() => CalibratedAcquisitionParameters;
+        public object GetCalibratedAcquisitionParameters() => null;
 
         public bool GetPromptForUser() => PromptForUser;
     }

@@ -110,19 +110,17 @@ namespace Maps.Common.Extensions
             new global::Common.SAL.Microscope.StagePosition
             {
                 X = value.X?.Meters ?? 0,
-                Y = value.Y?.Meters ?? 0,
-                R = value.R?.Radians ?? 0
+                Y = value.Y?.Meters ?? 0
             };
     }
 }
 
 namespace Common.SAL.Microscope
 {
-    /// <summary>A stage position in meters and radians.</summary>
+    /// <summary>A stage position in meters.</summary>
     public class StagePosition
     {
         public double X { get; set; }
         public double Y { get; set; }
-        public double R { get; set; }
     }
 }

@@ -135,11 +135,9 @@ namespace Maps.Common.PerseusBase
     {
         public CurrentJobChangedEventArgs(IJob lastJob, IJob currentJob)
         {
-            LastJob = lastJob;
             CurrentJob = currentJob;
         }
 
-        public IJob LastJob { get; }
         public IJob CurrentJob { get; }
     }
 

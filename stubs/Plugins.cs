@@ -41,7 +41,6 @@ namespace Maps.Plugins.DataTypes
     public class SizeLengthValue
     {
         public LengthValue Width { get; set; }
-        public LengthValue Height { get; set; }
     }
 }
 
@@ -55,10 +54,7 @@ namespace Maps.Plugins.Interfaces
         public T Data { get; }
     }
 
-    public interface IChannelDefinition
-    {
-        Guid Guid { get; }
-    }
+    public interface IChannelDefinition { }
 
     public interface ITile
     {
@@ -363,17 +359,13 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.Buttons
 
     public class ButtonViewModel : IDisposable
     {
-        public ButtonViewModel(ICommand command) { Command = command; }
+        public ButtonViewModel(ICommand command) { }
 
-        public ICommand Command { get; private set; }
         public string Text { get; set; }
 
-        /// <summary>When the button presses itself; only noted, nobody waits for it here.</summary>
-        public DateTime? AutoPressTime { get; private set; }
+        public void StartTimer(TimeSpan waitTime) { }
 
-        public void StartTimer(TimeSpan waitTime) => AutoPressTime = DateTime.Now + waitTime;
-
-        public void Dispose() => Command = null;
+        public void Dispose() { }
     }
 }
 
@@ -391,13 +383,6 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog
     public abstract class MessageDialogViewModel<TContent> : IDisposable
         where TContent : Dialog.Contents.ISimpleMessageContentViewModel
     {
-        private Dialog.Result? closedWith;
-
-        protected MessageDialogViewModel()
-        {
-            OkCommand = new CloseCommand(() => closedWith = Dialog.Result.Ok);
-        }
-
         public string Title { get; set; }
         public TContent Content { get; set; }
         public ICommand OkCommand { get; }
@@ -406,8 +391,7 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog
         public Dialog.Result ShowDialog()
         {
             var icon = (Content as SimpleMessageContentViewModel)?.DialogIcon ?? Dialog.DialogIcon.Warning;
-            var answer = MapsServices.GetService<IDialogService>().ShowMessage(Title, Content.Message, Dialog.ButtonPreset.Ok, icon);
-            return closedWith ?? answer;
+            return MapsServices.GetService<IDialogService>().ShowMessage(Title, Content.Message, Dialog.ButtonPreset.Ok, icon);
         }
 
         public void Dispose() => OnDispose(true);
@@ -422,17 +406,6 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog
                 }
                 Buttons.Clear();
             }
-        }
-
-        private class CloseCommand : ICommand
-        {
-            private readonly Action close;
-
-            public CloseCommand(Action close) { this.close = close; }
-
-            public event EventHandler CanExecuteChanged { add { } remove { } }
-            public bool CanExecute(object parameter) => true;
-            public void Execute(object parameter) => close();
         }
     }
 }

@@ -135,7 +135,6 @@ namespace Rendario.Applications.Perseus.Project
     public class TileLayer : Layer
     {
         private bool allTilesAreAcquired;
-        private int acquisitionLocks;
 
         public TileLayer(string displayName, int rows, int columns, int planes = 1, int channels = 1, int timeFrames = 1)
         {
@@ -177,7 +176,6 @@ namespace Rendario.Applications.Perseus.Project
         public bool IsGeneratedLayer { get; set; }
         public TimeSpan? ElapsedAcquisitionTime { get; set; }
         public TileLayerOrigin Origin { get; set; } = new TileLayerOrigin();
-        public bool IsAcquisitionLocked => acquisitionLocks > 0;
 
         public bool AllTilesAreAcquired => allTilesAreAcquired;
 
@@ -201,9 +199,9 @@ namespace Rendario.Applications.Perseus.Project
 
         public string GetFullTileName(string projectLocation, string fileName) => Path.Combine(GetTilesLocation(projectLocation), fileName);
 
-        public void AddAcquisitionLock() => acquisitionLocks++;
+        public void AddAcquisitionLock() { }
 
-        public void RemoveAcquisitionLock() => acquisitionLocks--;
+        public void RemoveAcquisitionLock() { }
 
         /// <summary>A new layer with the same grid, field widths and overlaps, and no tiles acquired.</summary>
         public TileLayer Copy(bool copyChannels, bool copyOrigin, bool copyFieldWidths)
@@ -259,10 +257,8 @@ namespace Rendario.Applications.Perseus.Project
         public ImagePyramidLayer(string displayName, bool isImported)
         {
             DisplayName = displayName;
-            IsImported = isImported;
         }
 
-        public bool IsImported { get; }
         public int NumPlanes { get; set; } = 1;
         public int CurrentPlane { get; set; }
         public int NumTimeFrames { get; set; } = 1;
@@ -293,9 +289,8 @@ namespace Rendario.Applications.Perseus.Project
 
     public class LayerGroup
     {
-        public LayerGroup(string displayName) { DisplayName = displayName; }
+        public LayerGroup(string displayName) { }
 
-        public string DisplayName { get; set; }
         public ObservableCollection<Layer> Layers { get; } = new ObservableCollection<Layer>();
     }
 

@@ -142,9 +142,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
     {
         private readonly Dictionary<string, BitmapSource> tiles = new Dictionary<string, BitmapSource>();
 
-        public PerseusBitmapCache(long maxBytes) { MaxBytes = maxBytes; }
-
-        public long MaxBytes { get; }
+        public PerseusBitmapCache(long maxBytes) { }
 
         public BitmapSource Get(string path, Func<BitmapSource> load)
         {
@@ -172,12 +170,8 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             this.folder = folder;
             this.template = template;
             this.cache = cache;
-            TileSize = tileSize;
-            ReadOnly = readOnly;
         }
 
-        public System.Drawing.Size TileSize { get; }
-        public bool ReadOnly { get; }
         public System.Windows.Media.PixelFormat Format { get; set; }
 
         protected virtual string Folder => folder;

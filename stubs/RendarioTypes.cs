@@ -150,14 +150,10 @@ namespace Rendario.Applications.Perseus.Base.Types
     {
         public Position(Length? x, Length? y, Length? z, Angle? r, Angle? t, Angle? b)
         {
-            X = x; Y = y; Z = z; R = r; T = t; B = b;
+            X = x; Y = y;
         }
 
         public Length? X { get; }
         public Length? Y { get; }
-        public Length? Z { get; }
-        public Angle? R { get; }
-        public Angle? T { get; }
-        public Angle? B { get; }
     }
 }
