@@ -48,9 +48,10 @@ namespace Rendario.Applications.Perseus.Host
                 string projectLocation = parameters.ProjectLocation ?? projectService.CurrentProject.FileSystemLocation;
                 var positions = parameters.UseCalculatedPositions && registrations.TryGetValue(layer, out var registration) ? registration.Positions : null;
                 RawImage output = null;
-                int done = 0, stepX = 0, stepY = 0;
+                int done = 0;
+                var step = Point.Empty;
                 var origin = Point.Empty;
-                Point At(int col, int row) => positions?[col, row] ?? new Point(col * stepX, row * stepY);
+                Point At(int col, int row) => positions?[col, row] ?? new Point(col * step.X, row * step.Y);
                 for (int row = 0; row < layer.Rows; row++)
                 {
                     for (int col = 0; col < layer.Columns; col++)
@@ -70,8 +71,7 @@ namespace Rendario.Applications.Perseus.Host
                             {
                                 if (output == null)
                                 {
-                                    stepX = (int)Math.Round(image.Width * (1 - layer.OverlapHorizontal.ToDouble()));
-                                    stepY = (int)Math.Round(image.Height * (1 - layer.OverlapVertical.ToDouble()));
+                                    step = GridStep(layer, image);
                                     var corners = layer.Tiles.Cast<TileData>().Select(t => At(t.Column, t.Row)).ToList();
                                     origin = new Point(corners.Min(p => p.X), corners.Min(p => p.Y));
                                     output = new RawImage(image.Width + corners.Max(p => p.X) - origin.X, image.Height + corners.Max(p => p.Y) - origin.Y, image.BitsPerPixel);
@@ -114,6 +114,10 @@ namespace Rendario.Applications.Perseus.Host
                 watcher.Cancel();
             }
         }
+
+        /// <summary>The distance in pixels between neighbouring tiles' grid positions.</summary>
+        internal static Point GridStep(TileLayer layer, RawImage image) =>
+            new Point((int)Math.Round(image.Width * (1 - layer.OverlapHorizontal.ToDouble())), (int)Math.Round(image.Height * (1 - layer.OverlapVertical.ToDouble())));
 
         private static void Paste(RawImage tile, RawImage output, int left, int top)
         {
@@ -193,16 +197,15 @@ namespace Rendario.Applications.Perseus.Host
         private Point Register(RawImage[,] images, Point?[,] positions, int col, int row)
         {
             var image = images[col, row];
-            int stepX = (int)Math.Round(image.Width * (1 - layer.OverlapHorizontal.ToDouble()));
-            int stepY = (int)Math.Round(image.Height * (1 - layer.OverlapVertical.ToDouble()));
-            int range = Math.Min(3, Math.Max(image.Width - stepX, image.Height - stepY) / 2);
-            var best = new Point(col * stepX, row * stepY);
+            var step = StitchManager.GridStep(layer, image);
+            int range = Math.Min(3, Math.Max(image.Width - step.X, image.Height - step.Y) / 2);
+            var best = new Point(col * step.X, row * step.Y);
             double bestDifference = double.MaxValue;
             for (int dy = -range; dy <= range; dy++)
             {
                 for (int dx = -range; dx <= range; dx++)
                 {
-                    int x = col * stepX + dx, y = row * stepY + dy;
+                    int x = col * step.X + dx, y = row * step.Y + dy;
                     long sum = 0, count = 0;
                     foreach (var (c, r) in new[] { (col - 1, row), (col, row - 1) })
                     {
