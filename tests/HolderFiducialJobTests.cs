@@ -103,7 +103,7 @@ namespace JobQueue.Tests
 
             Assert.Equal(new[] { "Error Reference image for fiducial is not available", "JobStopped" }, events);
             Assert.Equal("", Located());
-            Assert.Equal(JobState.Idle, host.Acquisition.State);
+            TestHost.PumpUntil(() => host.Acquisition.State == JobState.Idle);
         }
 
         [Fact]
