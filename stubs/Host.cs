@@ -370,11 +370,9 @@ namespace Rendario.Applications.Perseus.Host
     /// <summary>The image pyramids of the project's pyramid layers; nothing registers one here, so there are none.</summary>
     public class ImagePyramidManagerService : IImagePyramidManager
     {
-        private readonly Dictionary<Guid, (ImagePyramid pyramid, ITileImageProvider provider)> pyramids = new Dictionary<Guid, (ImagePyramid, ITileImageProvider)>();
+        public ImagePyramid Get(Guid layerGuid) => throw new KeyNotFoundException($"No image pyramid for layer {layerGuid}.");
 
-        public ImagePyramid Get(Guid layerGuid) => pyramids[layerGuid].pyramid;
-
-        public ITileImageProvider GetTileImageProvider(Guid layerGuid) => pyramids.TryGetValue(layerGuid, out var entry) ? entry.provider : null;
+        public ITileImageProvider GetTileImageProvider(Guid layerGuid) => null;
 
         public PreprocessParameters CreatePreprocessParameters(IList<ChannelDefinition> channels, IList<ChannelGroup> groups, object settings) => new PreprocessParameters(channels);
     }
