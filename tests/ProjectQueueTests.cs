@@ -60,7 +60,7 @@ namespace JobQueue.Tests
         {
             var old = host.AddAcquisitionLayer();
             var next = new PerseusProject(host.Project.FileSystemLocation + "-next");
-            TileLayer loadedLayer = Layer(next), freshLayer = Layer(next);
+            TileLayer loadedLayer = host.AddAcquisitionLayer(project: next), freshLayer = host.AddAcquisitionLayer(project: next);
             var loaded = Plugin.CreateJobForTileLayer(loadedLayer.CreateAdapter());
             var layerGone = Plugin.CreateJobForTileLayer(new TileLayer("gone", 1, 1).CreateAdapter());
             Plugin.SaveJob(loaded);
@@ -227,13 +227,6 @@ namespace JobQueue.Tests
         {
             go.Set();
             TestHost.PumpUntil(() => host.Acquisition.State == JobState.Idle);
-        }
-
-        private TileLayer Layer(PerseusProject project)
-        {
-            var layer = new TileLayer("L", 1, 1) { PluginGuid = Plugin.PluginGuid };
-            project.GetCurrentLayerGroup().Layers.Add(layer);
-            return layer;
         }
     }
 }

@@ -28,11 +28,11 @@ namespace JobQueue.Tests
 
         public T Engine<T>() => JobEngines.OfType<T>().Single();
 
-        /// <summary>A tile layer of the host's tile acquisition plug-in, no tile acquired, added to the project: the acquisition director queues its job.</summary>
-        public TileLayer AddAcquisitionLayer(string name = "L", int columns = 1)
+        /// <summary>A tile layer of the host's tile acquisition plug-in, no tile acquired, added to the project (the open one by default): the acquisition director queues its job.</summary>
+        public TileLayer AddAcquisitionLayer(string name = "L", int columns = 1, PerseusProject project = null)
         {
             var layer = new TileLayer(name, 1, columns) { PluginGuid = Application.TileAcquisition.PluginGuid };
-            Project.GetCurrentLayerGroup().Layers.Add(layer);
+            (project ?? Project).GetCurrentLayerGroup().Layers.Add(layer);
             return layer;
         }
 
