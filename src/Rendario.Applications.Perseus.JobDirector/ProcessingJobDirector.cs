@@ -31,10 +31,6 @@ namespace Rendario.Applications.Perseus.JobDirector
         public override bool QueueJob(IJob job)
         {
             var retVal = base.QueueJob(job);
-            if (this.CanStart)
-            {
-                this.TryStart();
-            }
             return retVal;
         }
 
