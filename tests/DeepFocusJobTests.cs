@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Data;
 using Rendario.Applications.Perseus.JobDirector;
@@ -15,7 +16,7 @@ namespace JobQueue.Tests
         private static int Pixel(int row, int col, int plane, int channel, int x, int y) =>
             plane != (2 * row + col) % 3 ? 100 : (x + y) % 2 == 0 ? 200 + 20 * row + 10 * col + 5 * channel : 10;
 
-        private static (TestHost host, TileLayer source, DeepFocusJob job, List<string> events) Start(bool removePlaneFile)
+        private static (TestHost host, TileLayer source, DeepFocusJob job, List<string> events) Start(bool removePlaneFile, bool stopAfterFirstTile = false)
         {
             var host = new TestHost();
             var source = host.AddTileLayer(2, 2, (row, col, plane, channel) => TestHost.Image(4, 4, (x, y) => Pixel(row, col, plane, channel, x, y)), planes: 3, channels: 2);
@@ -28,6 +29,13 @@ namespace JobQueue.Tests
             host.Processing.JobStopped += (o, e) => events.Add("JobStopped");
             host.Processing.Error += (o, e) => events.Add("Error " + (e.GetException() != null));
             host.Processing.Completed += (o, e) => events.Add("Completed");
+            host.Processing.ProgressChanged += (o, e) =>
+            {
+                if (stopAfterFirstTile && host.Processing.Progress > 0 && host.Processing.CanStop)
+                {
+                    host.Processing.Stop();
+                }
+            };
             var job = new DeepFocusJob { DisplayName = "deep focus", TileLayer = source };
             host.Processing.QueueJob(job);
             TestHost.PumpUntil(() => events.Contains("Completed") || events.Contains("JobStopped"));
@@ -65,6 +73,21 @@ namespace JobQueue.Tests
             Assert.Equal(new[] { "Error True", "JobStopped" }, events);
             var merged = host.Project.AllLayers<TileLayer>().Single(layer => layer != source);
             Assert.False(merged.Tiles[1, 1].Acquired);
+            Assert.True(source.Visible);
+            TestHost.PumpUntil(() => host.Engine<DeepFocusJobEngine>().State == JobState.Idle);
+            Thread.Sleep(100);
+            Assert.NotEqual(JobState.Completed, job.JobState);
+        }
+
+        [Fact]
+        public void StopAfterTheFirstTileLeavesTheOthersUnmergedAndEndsStopped()
+        {
+            var (host, source, job, events) = Start(false, true);
+
+            Assert.Equal(new[] { "JobStopped" }, events);
+            Assert.NotEqual(JobState.Completed, job.JobState);
+            var merged = host.Project.AllLayers<TileLayer>().Single(layer => layer != source);
+            Assert.Equal(new[] { true, false, false, false }, merged.Tiles.Cast<TileData>().OrderBy(t => t.Row).ThenBy(t => t.Column).Select(t => t.Acquired));
             Assert.True(source.Visible);
         }
     }

@@ -154,6 +154,35 @@ namespace JobQueue.Tests
             });
         }
 
+        [Fact]
+        public void FilterTakesRotationsOfEitherSignOrAQuarterTurnApartAsAlike()
+        {
+            var layer = new TileLayer("L", 1, 1);
+            var rotations = new[] { 0.05, -0.05, Math.PI / 2 };
+            var squares = Enumerable.Range(0, 9).Select(i => Square(30 * (i % 3), 30 * (i / 3), 10, 10, rotations[i / 3])).ToList();
+            var found = new Dictionary<TileData, List<FovRectangle>> { { layer.Tiles[0, 0], squares } };
+
+            GridDetectionHelper.Filter(found, 30e-6);
+
+            Assert.Equal(9, found[layer.Tiles[0, 0]].Count);
+        }
+
+        [Fact]
+        public void FilterDropsAnOutlierWithoutFourNeighboursFromItsTile()
+        {
+            var layer = new TileLayer("L", 1, 2);
+            var found = new Dictionary<TileData, List<FovRectangle>>
+            {
+                { layer.Tiles[0, 0], Enumerable.Range(0, 5).Select(i => Square(30 * i, 0, 10, 10)).ToList() },
+                { layer.Tiles[1, 0], Enumerable.Range(0, 4).Select(i => Square(1000 + 100 * i, 0, 15, 15)).ToList() }
+            };
+
+            GridDetectionHelper.Filter(found, 30e-6);
+
+            Assert.Equal(5, found[layer.Tiles[0, 0]].Count);
+            Assert.Empty(found[layer.Tiles[1, 0]]);
+        }
+
         private static (TestHost, TileLayer, GridDetectionJobEngine) GridLayer(Func<int, int, int> global)
         {
             var host = new TestHost();

@@ -130,11 +130,11 @@ namespace JobQueue.Tests
                 }
             };
 
-            Run("Completed");
+            Run("JobStopped");
 
             Assert.Empty(asked);
             Assert.Null(b.TargetImageLayer);
-            Assert.Equal(JobState.Idle, host.Acquisition.State);
+            TestHost.PumpUntil(() => host.Acquisition.State == JobState.Idle);
         }
 
         private void Run(string until)

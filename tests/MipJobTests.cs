@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Maps.Common.PerseusBase;
 using Maps.Common.Utils;
 using Maps.Plugins.Data;
@@ -17,7 +18,7 @@ namespace JobQueue.Tests
         // Plane p of tile (row, 0): 1000 + 500 row + 10 y + 100 ((x + p) % 3): per pixel, a different plane holds the maximum.
         private static int Pixel(int row, int plane, int x, int y) => 1000 + 500 * row + 10 * y + 100 * ((x + plane) % 3);
 
-        private static (TestHost host, TileLayer source, MipJob job, List<string> events, GridCopier copier) Run(ProjectionTechnique technique, bool inverse, params int[] planes)
+        private static (TestHost host, TileLayer source, MipJob job, List<string> events, GridCopier copier) Run(ProjectionTechnique technique, bool inverse, int[] planes, bool stopAfterFirstTile = false)
         {
             var host = new TestHost();
             var source = host.AddTileLayer(2, 1, (row, col, plane, channel) => TestHost.Image(3, 2, (x, y) => Pixel(row, plane, x, y), 16), planes: 3);
@@ -28,9 +29,17 @@ namespace JobQueue.Tests
             host.Processing.JobCompleted += (o, e) => events.Add("JobCompleted");
             host.Processing.Error += (o, e) => events.Add("Error");
             host.Processing.Completed += (o, e) => events.Add("Completed");
+            host.Processing.JobStopped += (o, e) => events.Add("JobStopped");
+            host.Processing.ProgressChanged += (o, e) =>
+            {
+                if (stopAfterFirstTile && host.Processing.Progress > 0 && host.Processing.CanStop)
+                {
+                    host.Processing.Stop();
+                }
+            };
             var job = new MipJob { DisplayName = "mip", SourceTileLayer = source, MipLayerName = "Tiles", Technique = technique, InverseProjection = inverse, PlaneList = planes };
             host.Processing.QueueJob(job);
-            TestHost.PumpUntil(() => events.Contains("Completed") || events.Contains("Error"));
+            TestHost.PumpUntil(() => events.Contains("Completed") || events.Contains("JobStopped"));
             return (host, source, job, events, copier);
         }
 
@@ -60,7 +69,7 @@ namespace JobQueue.Tests
         [Fact]
         public void QueuedMipJobWritesPerPixelMaximumIntoNewSelectedLayer()
         {
-            var (host, source, job, events, copier) = Run(ProjectionTechnique.MAXIMUM, false, 0, 1, 2);
+            var (host, source, job, events, copier) = Run(ProjectionTechnique.MAXIMUM, false, new[] { 0, 1, 2 });
 
             var mip = job.MipTileLayer;
             Assert.Equal(new[] { "JobCompleted", "Completed" }, events);
@@ -92,7 +101,7 @@ namespace JobQueue.Tests
         [Fact]
         public void MipJobWithoutPlanesCompletesWithoutWritingTiles()
         {
-            var (host, _, job, events, _) = Run(ProjectionTechnique.MAXIMUM, false);
+            var (host, _, job, events, _) = Run(ProjectionTechnique.MAXIMUM, false, new int[0]);
 
             Assert.Equal(new[] { "JobCompleted", "Completed" }, events);
             Assert.Equal(JobState.Completed, job.JobState);
@@ -103,10 +112,23 @@ namespace JobQueue.Tests
         [Fact]
         public void MipJobWithUnsupportedTechniqueReachesDirectorAsError()
         {
-            var (_, _, job, events, _) = Run(ProjectionTechnique.MinIntensity, false, 0, 1, 2);
+            var (host, _, job, events, _) = Run(ProjectionTechnique.MinIntensity, false, new[] { 0, 1, 2 });
 
-            Assert.Equal(new[] { "Error" }, events);
+            Assert.Equal(new[] { "Error", "JobStopped" }, events);
             Assert.DoesNotContain(job.MipTileLayer.Tiles.Cast<TileData>(), tile => tile.Acquired);
+            TestHost.PumpUntil(() => host.Engine<MipJobEngine>().State == JobState.Idle);
+            Thread.Sleep(100);
+            Assert.Equal(JobState.Idle, job.JobState);
+        }
+
+        [Fact]
+        public void StopAfterTheFirstTileLeavesTheSecondUnwrittenAndEndsStopped()
+        {
+            var (_, _, job, events, _) = Run(ProjectionTechnique.MAXIMUM, false, new[] { 0, 1, 2 }, true);
+
+            Assert.Equal(new[] { "JobStopped" }, events);
+            Assert.Equal(JobState.Idle, job.JobState);
+            Assert.Equal(new[] { true, false }, job.MipTileLayer.Tiles.Cast<TileData>().OrderBy(t => t.Row).Select(t => t.Acquired));
         }
     }
 }

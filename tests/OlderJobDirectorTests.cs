@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using Maps.Common.PerseusBase;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Rendario.Applications.Perseus.Host;
 using Rendario.Applications.Perseus.JobDirector;
 using Rendario.Applications.Perseus.Project;
@@ -33,6 +35,40 @@ namespace JobQueue.Tests
             Assert.Equal(new[] { "Acquire a", "Acquire b", "Completed" }, log);
             Assert.True(a.AllTilesAreAcquired && b.AllTilesAreAcquired);
             Assert.Equal(JobState.Idle, director.State);
+        }
+
+        [Theory]
+        [InlineData(null)] // the host presses the default button: Yes, the fix
+        [InlineData(MessageDialog.Result.Cancel)]
+        public void UnmetPrerequisiteOffersItsFixAndCancelStartsNothing(MessageDialog.Result? answer)
+        {
+            var log = new ConcurrentQueue<string>();
+            director.JobStarted += (o, e) => log.Enqueue("Started");
+            director.Completed += (o, e) => log.Enqueue("Completed");
+            host.Application.Microscope.Ready = false;
+            host.Application.DialogService.Answer = answer;
+            var layer = host.AddAcquisitionLayer();
+
+            director.Start();
+            TestHost.PumpUntil(() => answer != null || log.Contains("Completed"));
+
+            Assert.Contains("not ready", host.Application.DialogService.Messages.Single());
+            Assert.Equal(answer == null, log.Contains("Started"));
+            Assert.Equal(answer == null, host.Application.Microscope.Ready && layer.AllTilesAreAcquired);
+            Assert.True(answer == null || Assert.Single(director.QueuedJobs).IsScheduled);
+        }
+
+        [Fact]
+        public void OpeningAProjectQueuesItsLayersNewJobOnce()
+        {
+            var queued = new List<IJob>();
+            director.JobQueued += (o, e) => queued.Add(e.Job);
+            var next = new PerseusProject(host.Project.FileSystemLocation + "-next");
+            host.AddAcquisitionLayer(project: next);
+
+            host.Application.ProjectService.Open(next);
+
+            Assert.Equal(director.QueuedJobs, queued);
         }
 
         [Fact]

@@ -67,6 +67,8 @@ namespace JobQueue.Tests
             Plugin.SaveJob(layerGone);
             var foreign = new QueuedJob(new StitchJob { PluginGuid = Guid.NewGuid() });
             next.QueuedJobs = new List<IJob> { new QueuedJob(loaded), foreign, new QueuedJob(layerGone) };
+            var announced = new List<IJob>();
+            host.Acquisition.JobQueued += (o, e) => announced.Add(e.Job);
 
             host.Application.ProjectService.Open(next);
 
@@ -77,6 +79,7 @@ namespace JobQueue.Tests
             Assert.Equal(new[] { loaded.Guid, foreign.Guid, layerGone.Guid }, queue.Take(3).Select(job => job.Guid));
             Assert.Same(freshLayer, ((TileAcquisitionJob)queue[3]).TileLayer);
             Assert.Empty(host.Processing.QueuedJobs);
+            Assert.Equal(queue, announced);
         }
 
         [Fact]
@@ -205,6 +208,21 @@ namespace JobQueue.Tests
             Assert.Equal(new IJob[] { job }, completed);
             Assert.True(acquired.Queued && acquired.InProgress);
             Assert.False(missing.Queued || missing.InProgress);
+        }
+
+        [Fact]
+        public void MarkAsDoneOnAnotherLayerLeavesTheRunningJobToFinish()
+        {
+            TileLayer running = host.AddAcquisitionLayer(), other = host.AddAcquisitionLayer();
+            var runningJob = host.JobOf(running);
+            StartAndHold(host.Acquisition.Start);
+
+            host.Acquisition.MarkAsDone(other.CreateAdapter());
+            var current = host.Acquisition.CurrentJob;
+            Release();
+
+            Assert.Same(runningJob, current);
+            Assert.True(running.AllTilesAreAcquired);
         }
 
         /// <summary>Starts the acquisition and holds its engine's worker at the tile named until <see cref="Release"/>.</summary>

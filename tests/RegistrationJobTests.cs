@@ -98,5 +98,22 @@ namespace JobQueue.Tests
             }, events);
             Assert.Equal(JobState.Idle, host.Processing.State);
         }
+
+        [Fact]
+        public void RegistrationWithoutAnOpenProjectEndsInErrorAndFreesTheEngine()
+        {
+            var events = new ConcurrentQueue<string>();
+            var host = Setup(events);
+            var job = new RegistrationJob { DisplayName = "register", TileLayer = AddLayer(host) };
+            host.Application.ProjectService.Open(null);
+
+            host.Processing.QueueJob(job);
+            TestHost.PumpUntil(() => events.Count >= 2);
+
+            Assert.StartsWith("Error It was not possible to perform registration on tile layer 'Tiles'.", events.First());
+            Assert.Equal("JobStopped register", events.Last());
+            Assert.Equal(JobState.Idle, host.Engine<RegistrationJobEngine>().State);
+            Assert.Equal(JobState.Idle, job.JobState);
+        }
     }
 }

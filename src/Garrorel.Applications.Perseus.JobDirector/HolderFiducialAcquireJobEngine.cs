@@ -132,9 +132,9 @@ namespace Rendario.Applications.Perseus.JobDirector
             if (holderAcquisition == null)
                 return;
 
-            holderAcquisition.CurrentActivityChanged += holderAcquisition_CurrentActivityChanged;
-
             if (HolderFiducialAcquireJob.FiducialRequests == null || HolderFiducialAcquireJob.FiducialRequests.Count == 0) { State = JobState.Stopped; OnCompleted(); return; }
+
+            holderAcquisition.CurrentActivityChanged += holderAcquisition_CurrentActivityChanged;
 
             try
             {
@@ -281,7 +281,11 @@ namespace Rendario.Applications.Perseus.JobDirector
                 {
                     Properties.Log.Error(ex.Message, ex);                    
                 }
-                OnCompleted();
+                holderAcquisition.CurrentActivityChanged -= holderAcquisition_CurrentActivityChanged;
+                if (stopped)
+                    OnStopped();
+                else
+                    OnCompleted();
             }
         }
 

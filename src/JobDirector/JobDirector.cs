@@ -190,7 +190,11 @@ namespace Rendario.Applications.Perseus.JobDirector
                         queuedJobList.Add(job);
                     }
                 }
-                // Check layers for missing queued jobs
+                foreach (var job in queuedJobList)
+                {
+                    OnJobQueued(job);
+                }
+                // Check layers for missing queued jobs (QueueJob announces those itself)
                 var layers = project.AllLayers<TileLayer>();
                 foreach (var layer in layers)
                 {
@@ -199,10 +203,6 @@ namespace Rendario.Applications.Perseus.JobDirector
                         AddJobForTileLayerIfNeeded(layer);
                     }
                 }
-            }
-            foreach (var job in queuedJobList)
-            {
-                OnJobQueued(job);
             }
             OnQueuedJobsChanged();
         }
@@ -843,7 +843,7 @@ namespace Rendario.Applications.Perseus.JobDirector
                 {
                     if (jobError.Action != null)
                     {
-                        dialogResult = dialogService.ShowMessage("Warning", jobError.Message, MessageDialog.ButtonPreset.OkCancel, MessageDialog.DialogIcon.Warning);
+                        dialogResult = dialogService.ShowMessage("Warning", jobError.Message, MessageDialog.ButtonPreset.YesNo, MessageDialog.DialogIcon.Warning);
                     }
                     else
                     {
@@ -854,13 +854,14 @@ namespace Rendario.Applications.Perseus.JobDirector
                 switch (dialogResult)
                 {
                     case MessageDialog.Result.Yes:
-                        returnValue = jobError.Action();
+                        returnValue &= jobError.Action();
                         break;
                     case MessageDialog.Result.Ok:
-                    case MessageDialog.Result.Close:
-                        returnValue = RemoveJobs(engineList.Find(e => e.CanServeJob(jobError.Item1)));
-                        break;
                     case MessageDialog.Result.No:
+                    case MessageDialog.Result.Close:
+                        returnValue &= RemoveJobs(engineList.Find(e => e.CanServeJob(jobError.Item1)));
+                        break;
+                    case MessageDialog.Result.Cancel:
                         returnValue = false;
                         returnLoop = true;
                         break;

@@ -53,7 +53,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 			CurrentJob = job;
 			currentJob = CurrentJob as DeepFocusJob;            
 			Progress = 0.0;
-			totalTiles = (int)(currentJob.TileLayer.Rows * currentJob.TileLayer.Columns);
+			totalTiles = (int)(currentJob.TileLayer?.Rows * currentJob.TileLayer?.Columns ?? 0);
 			State = JobState.Starting;
 			ThreadPool.QueueUserWorkItem((o) =>
 			{
@@ -63,6 +63,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
 	    private void StartInternal()
 	    {
+	        var failed = false;
 	        try
 	        {
 	            CurrentActivityDescription = "Initiating deep focus...";
@@ -75,13 +76,22 @@ namespace Rendario.Applications.Perseus.JobDirector
 	        }
 	        catch (Exception e)
 	        {
+	            failed = true;
 	            Error?.Invoke(this, new JobErrorEventArgs(e));
 	        }
 	        finally
 	        {
+	            var stopped = State == JobState.Stopping;
 	            State = JobState.Idle;
-	            currentJob.JobState = JobState.Completed;
-	            Completed?.Invoke(this, EventArgs.Empty);
+	            if (stopped)
+	            {
+	                Stopped?.Invoke(this, EventArgs.Empty);
+	            }
+	            else if (!failed)
+	            {
+	                currentJob.JobState = JobState.Completed;
+	                Completed?.Invoke(this, EventArgs.Empty);
+	            }
 	        }
 	    }
 
@@ -95,6 +105,8 @@ namespace Rendario.Applications.Perseus.JobDirector
 	        {
 	            for (var col = 0; col < adapter.Columns; col++)
 	            {                
+	                if (State == JobState.Stopping)
+	                    return;
 	                for (int ch = 0; ch < adapter.ChannelDefinitions.Count; ch++)
 	                {
 	                    var tile = adapter.Tiles[col, row];

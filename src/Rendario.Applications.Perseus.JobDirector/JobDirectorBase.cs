@@ -191,6 +191,12 @@ namespace Rendario.Applications.Perseus.JobDirector
                     }
                 }
 
+                foreach (var job in queuedJobList)
+                {
+                    OnJobQueued(job);
+                }
+
+                // jobs queued for layers are announced by QueueJob itself
                 foreach (TileLayer tileLayer in project.AllLayers<TileLayer>(false))
                 {
                     if (!IsLayerInJob<IAcquisitionJob>(tileLayer.Guid, true))
@@ -198,11 +204,6 @@ namespace Rendario.Applications.Perseus.JobDirector
                         AddJobForTileLayerIfNeeded(tileLayer);
                     }
                 }
-            }
-
-            foreach (var job in queuedJobList)
-            {
-                OnJobQueued(job);
             }
             OnQueuedJobsChanged();
         }
@@ -340,7 +341,7 @@ namespace Rendario.Applications.Perseus.JobDirector
             }
             else
             {
-                string warningText = e.GetException().Message;
+                string warningText = e.GetException()?.Message;
                 JobExecutionException jee = e.GetException() as JobExecutionException;
                 if (jee != null)
                 {
@@ -380,7 +381,10 @@ namespace Rendario.Applications.Perseus.JobDirector
             OnJobCompleted(completedJob);
             OnQueuedJobsChanged();
 
-            CleanupAfterEngine();
+            if (completedJob == CurrentJob)
+            {
+                CleanupAfterEngine();
+            }
         }
 
         private void GotoNextJob(IJob completedJob)
@@ -848,9 +852,9 @@ namespace Rendario.Applications.Perseus.JobDirector
 
                 switch (result)
                 {
-                    case MessageDialog.Result.Yes: success = jobError.Action(); break;
+                    case MessageDialog.Result.Yes: success &= jobError.Action(); break;
                     case MessageDialog.Result.No:
-                    case MessageDialog.Result.Ok: success = RemoveJobs(engineList.Find(e => e.CanServeJob(jobError.Item1))); break;
+                    case MessageDialog.Result.Ok: success &= RemoveJobs(engineList.Find(e => e.CanServeJob(jobError.Item1))); break;
                     case MessageDialog.Result.Cancel: success = false; cancelStart = true; break;
                     default:
                         break;

@@ -76,6 +76,7 @@ namespace Rendario.Applications.Perseus.JobDirector
             catch (Exception e)
             {
                 OnError(e);
+                return;
             }
             finally
             {
@@ -83,6 +84,11 @@ namespace Rendario.Applications.Perseus.JobDirector
                 State = JobState.Idle;
             }
 
+            if (stopProcess)
+            {
+                OnStopped();
+                return;
+            }
             OnCompleted();
         }
 
@@ -104,6 +110,7 @@ namespace Rendario.Applications.Perseus.JobDirector
         /// </summary>
         public void CreateMip()
         {
+            stopProcess = false;
             if (currentJob.PlaneList == null || currentJob.PlaneList.Count == 0)
             {
                 return;
@@ -122,7 +129,6 @@ namespace Rendario.Applications.Perseus.JobDirector
                     mipTileLayer.ReferenceChannelIndex = 0;
                 }
 
-                stopProcess = false;
                 bool sweepBackwards = false;
                 for (int rowIndex = 0; rowIndex < sourceTileLayer.Rows; rowIndex++)
                 {
@@ -161,6 +167,10 @@ namespace Rendario.Applications.Perseus.JobDirector
                             }
                         }
 
+                        if (stopProcess)
+                        {
+                            return;
+                        }
                         completedTiles++;
                         Progress = (double)completedTiles / totalTiles;
                     }

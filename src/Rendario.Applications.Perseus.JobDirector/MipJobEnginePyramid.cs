@@ -102,6 +102,7 @@ namespace Rendario.Applications.Perseus.JobDirector
             catch (Exception ex)
             {
                 this.OnError(ex);
+                return;
             }
             finally
             {
@@ -112,6 +113,11 @@ namespace Rendario.Applications.Perseus.JobDirector
                 this.State = JobState.Idle;
             }
 
+            if (this.stopProcess)
+            {
+                this.OnStopped();
+                return;
+            }
             this.OnCompleted();
         }
 
@@ -155,6 +161,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
         public void CreateMip()
         {
+            this.stopProcess = false;
             if(this.currentJob.PlaneList == null || this.currentJob.PlaneList.Count == 0)
             {
                 return;
@@ -186,7 +193,6 @@ namespace Rendario.Applications.Perseus.JobDirector
             try
             {
                 var totalPlanes = this.currentJob.PlaneList.Count;
-                this.stopProcess = false;
                 var writeableTileBitmap = new WriteableBitmap(this.sourcePyramid.TileSize.Width, this.sourcePyramid.TileSize.Height, 96.0, 96.0, this.sourceTileImageProvider.DiskPixelFormat, null);
 
                 using (var tileImageProviderCache = new PerseusBitmapCache(16 * 1024 * 1024))
@@ -215,7 +221,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
                                     foreach (int zPlane in this.currentJob.PlaneList)
                                     {
-                                        if (this.stopProcess) break;
+                                        if (this.stopProcess) return;
                                         sourcePyramids[zPlane].CopyRect(tileArea, writeableTileBitmap);
                                         this.mipCreator.AddBitmapSource(writeableTileBitmap);
                                         processedPlanes++;
@@ -238,6 +244,9 @@ namespace Rendario.Applications.Perseus.JobDirector
 
                 // create preprocessing params
                 this.imagePyramidManager.CreatePreprocessParameters(this.currentJob.MipLayer.ChannelDefinitions, this.currentJob.MipLayer.ChannelGroups, null).WriteToFile(mipPath);
+                this.projectService.CurrentProject.GetCurrentLayerGroup().Layers.Add(this.currentJob.MipLayer);
+                var adapter = Adapters.CreateAdapter(this.currentJob.MipLayer);
+                this.selectionService.SelectLayer(adapter);
             }
             finally
             {
@@ -245,9 +254,6 @@ namespace Rendario.Applications.Perseus.JobDirector
                 this.histograms.Clear();
 
                 this.sourceTileImageProvider.CurrentZPlane = this.backupPlane;
-                this.projectService.CurrentProject.GetCurrentLayerGroup().Layers.Add(this.currentJob.MipLayer);
-                var adapter = Adapters.CreateAdapter(this.currentJob.MipLayer);
-                this.selectionService.SelectLayer(adapter);
 
                 // force GC
                 GC.Collect();

@@ -130,7 +130,7 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
 
             igPointLength TLCorner = td.TileCoord;
 
-            igPointLength BRCorner = td.TileCoord.Add(igPointLength.Create(Length.CreateLengthFromMeters_2(((UnitBase<LinearUnit, Length>)td.PixelSize.Width).GetValue(LinearUnit.Meters) * td.Width, LinearUnit.Meters), Length.CreateLengthFromMeters_2(((UnitBase<LinearUnit, Length>)td.PixelSize.Height).GetValue(LinearUnit.Meters) * td.Width, LinearUnit.Meters)));
+            igPointLength BRCorner = td.TileCoord.Add(igPointLength.Create(Length.CreateLengthFromMeters_2(((UnitBase<LinearUnit, Length>)td.PixelSize.Width).GetValue(LinearUnit.Meters) * td.Width, LinearUnit.Meters), Length.CreateLengthFromMeters_2(((UnitBase<LinearUnit, Length>)td.PixelSize.Height).GetValue(LinearUnit.Meters) * td.Height, LinearUnit.Meters)));
 
             igUnitVector XDirectn = igUnitVector.Create(td.ImageCoord(TLCorner).CreateVector(BRCorner.Add(igPointLength.Create(Length.CreateLengthFromMeters_2(((UnitBase<LinearUnit, Length>)td.PixelSize.Width).GetValue(LinearUnit.Meters) * 1, LinearUnit.Meters), Length.CreateLengthFromMeters_2(((UnitBase<LinearUnit, Length>)td.PixelSize.Height).GetValue(LinearUnit.Meters) * 1, LinearUnit.Meters)))));
 
@@ -142,10 +142,10 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
             Rendario.Types.PointLength YComp = ((igPointLength)point).YComponent(YDirectn);
             Rendario.Types.Length YC = ((UnitBase<LinearUnit, Length>)YComp.Y).ConvertTo(LinearUnit.Meters);
 
-            Rendario.Types.PointLength XComp2 = ((igPointLength)point).XComponent(XDirectn);
+            Rendario.Types.PointLength XComp2 = TLCorner.XComponent(XDirectn);
             Rendario.Types.Length XC2 = ((UnitBase<LinearUnit, Length>)XComp2.X).ConvertTo(LinearUnit.Meters);
 
-            Rendario.Types.PointLength YComp2 = ((igPointLength)point).YComponent(YDirectn);
+            Rendario.Types.PointLength YComp2 = TLCorner.YComponent(YDirectn);
             Rendario.Types.Length YC2 = ((UnitBase<LinearUnit, Length>)YComp2.Y).ConvertTo(LinearUnit.Meters);
 
             //Conversion for length From Meter to A+ length

@@ -202,6 +202,7 @@ namespace Rendario.Applications.Perseus.JobDirector
             }
             catch (Exception ex)
             {
+                this.UnsubscribeWatcher();
                 this.OnError(ex);
                 return false;
             }
@@ -286,6 +287,7 @@ namespace Rendario.Applications.Perseus.JobDirector
             this.mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal,
                 new Action(() =>
                     {
+                        this.State = JobState.Idle;
                         string msg =
                             $"It was not possible to perform registration on tile layer '{this.CurrentRegistrationJob.TileLayer?.DisplayName}'.";
                         this.Error?.Invoke(

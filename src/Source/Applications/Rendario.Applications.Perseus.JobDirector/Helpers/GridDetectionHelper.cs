@@ -38,6 +38,10 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
             {
                 var squares = detectedTileLayerGrids.Values.SelectMany(x => x).ToList();
                 CorrectSquaresWithNearests(squares, spacingBetweenSquares);
+                foreach (var gridData in detectedTileLayerGrids.Values)
+                {
+                    gridData.RemoveAll(s => !squares.Contains(s));
+                }
 
                 // Filter the tile grid squares with results
                 foreach (var entry in detectedTileLayerGrids)
@@ -308,17 +312,17 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
         }
 
         /// <summary>
-        /// Calculates a given value in radians with a "corrected" value depending on its sign.
+        /// Folds a given value in radians into the quarter turn around zero, as a square looks the same each quarter turn.
         /// </summary>
         /// <param name="rotation">The given value in radians.</param>
         /// <returns>A corrected rotation value.</returns>
         private static double CorrectRotation(double rotation)
         {
-            for (; rotation < 0.0; rotation += Math.PI / 2)
+            for (; rotation < -Math.PI / 4; rotation += Math.PI / 2)
             {
             }
 
-            return (rotation % Math.PI) / 2.0;
+            return (rotation + Math.PI / 4) % (Math.PI / 2) - Math.PI / 4;
         }
 
         /// <summary>
