@@ -29,13 +29,10 @@ namespace JobQueue.Tests
             host.Processing.JobStopped += (o, e) => events.Add("JobStopped");
             host.Processing.Error += (o, e) => events.Add("Error " + (e.GetException() != null));
             host.Processing.Completed += (o, e) => events.Add("Completed");
-            host.Processing.ProgressChanged += (o, e) =>
+            if (stopAfterFirstTile)
             {
-                if (stopAfterFirstTile && host.Processing.Progress > 0 && host.Processing.CanStop)
-                {
-                    host.Processing.Stop();
-                }
-            };
+                host.StopProcessingAtFirstProgress();
+            }
             var job = new DeepFocusJob { DisplayName = "deep focus", TileLayer = source };
             host.Processing.QueueJob(job);
             TestHost.PumpUntil(() => events.Contains("Completed") || events.Contains("JobStopped"));

@@ -30,13 +30,10 @@ namespace JobQueue.Tests
             host.Processing.Error += (o, e) => events.Add("Error");
             host.Processing.Completed += (o, e) => events.Add("Completed");
             host.Processing.JobStopped += (o, e) => events.Add("JobStopped");
-            host.Processing.ProgressChanged += (o, e) =>
+            if (stopAfterFirstTile)
             {
-                if (stopAfterFirstTile && host.Processing.Progress > 0 && host.Processing.CanStop)
-                {
-                    host.Processing.Stop();
-                }
-            };
+                host.StopProcessingAtFirstProgress();
+            }
             var job = new MipJob { DisplayName = "mip", SourceTileLayer = source, MipLayerName = "Tiles", Technique = technique, InverseProjection = inverse, PlaneList = planes };
             host.Processing.QueueJob(job);
             TestHost.PumpUntil(() => events.Contains("Completed") || events.Contains("JobStopped"));

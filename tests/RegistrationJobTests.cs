@@ -65,13 +65,7 @@ namespace JobQueue.Tests
             var job = new RegistrationJob { DisplayName = "register", TileLayer = AddLayer(host), RegistrationChannelIndex = 1 };
             var activities = new ConcurrentQueue<string>();
             host.Processing.CurrentActivityDescriptionChanged += (o, e) => activities.Enqueue(host.Processing.CurrentActivityDescription);
-            host.Processing.ProgressChanged += (o, e) =>
-            {
-                if (host.Processing.Progress > 0 && host.Processing.CanStop)
-                {
-                    host.Processing.Stop();
-                }
-            };
+            host.StopProcessingAtFirstProgress();
 
             host.Processing.QueueJob(job);
             TestHost.PumpUntil(() => events.Count > 0 && host.Processing.State == JobState.Idle);

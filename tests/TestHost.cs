@@ -28,6 +28,15 @@ namespace JobQueue.Tests
 
         public T Engine<T>() => JobEngines.OfType<T>().Single();
 
+        /// <summary>Has the processing director stop its job as soon as the job reports progress.</summary>
+        public void StopProcessingAtFirstProgress() => Processing.ProgressChanged += (o, e) =>
+        {
+            if (Processing.Progress > 0 && Processing.CanStop)
+            {
+                Processing.Stop();
+            }
+        };
+
         /// <summary>A tile layer of the host's tile acquisition plug-in, no tile acquired, added to the project (the open one by default): the acquisition director queues its job.</summary>
         public TileLayer AddAcquisitionLayer(string name = "L", int columns = 1, PerseusProject project = null)
         {
