@@ -42,11 +42,11 @@ namespace Rendario.Applications.Perseus.JobDirector
         /// </summary>
         private readonly ConcurrentDictionary<Guid, DataSize> dataSpaceEstimationsCache = new ConcurrentDictionary<Guid, DataSize>();
 
-        private IProjectService projectService => (IProjectService)MapsServices.GetService<IProjectService>();
+        private IProjectService projectService => MapsServices.GetService<IProjectService>();
 
-        private IDialogService dialogService => (IDialogService)MapsServices.GetService<IDialogService>();
+        private IDialogService dialogService => MapsServices.GetService<IDialogService>();
 
-        private IDispatcherService dispatcherService => (IDispatcherService)MapsServices.GetService<IDispatcherService>();
+        private IDispatcherService dispatcherService => MapsServices.GetService<IDispatcherService>();
 
 
         private IJobEngine currentJobEngine;
@@ -328,8 +328,7 @@ namespace Rendario.Applications.Perseus.JobDirector
             {
                 OnWarning(e.Warning, e.AskToContinue, out bool continueJob);
                 e.CanContinue = continueJob;
-                string stringToLog = $"Warning in job {IdentifyJob(CurrentJob)}: {e.Warning}; " + $"AskToContinue={e.AskToContinue}; CanContinue={continueJob}";
-                Log.Warning(stringToLog);
+                Log.Warning($"Warning in job {IdentifyJob(CurrentJob)}: {e.Warning}; " + $"AskToContinue={e.AskToContinue}; CanContinue={continueJob}");
             }
         }
 
@@ -352,13 +351,13 @@ namespace Rendario.Applications.Perseus.JobDirector
         private void GotoNextJob(IJob completedJob)
         {
             var nextJob = GetNextWaitingJob<IJob>();
-            var resumeJob = !preemptiveRun && nextJob != null && nextJob != completedJob && !stopRequested;
+            var startNext = !preemptiveRun && nextJob != null && nextJob != completedJob && !stopRequested;
 
-            if (resumeJob)
+            if (startNext)
             {
-                resumeJob = CheckAllJobsPrerequisites();
+                startNext = CheckAllJobsPrerequisites();
             }
-            if (resumeJob)
+            if (startNext)
             {
                 preemptiveRun = false;
                 StartJob(nextJob);
@@ -586,7 +585,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
         public bool CanDequeueJob(IJob job)
         {
-            return job != CurrentJob && !(job is IOfflineJob) && !(job is IAutomaticJob nonAcquisitionJob && nonAcquisitionJob.JobState != JobState.Completed);
+            return job != CurrentJob && !(job is IOfflineJob) && !(job is IAutomaticJob automaticJob && automaticJob.JobState != JobState.Completed);
         }
 
         public bool QueueJob(IJob job)
@@ -605,12 +604,12 @@ namespace Rendario.Applications.Perseus.JobDirector
 
                 if (!queuedJobList.Any(j => j.Guid == job.Guid))
                 {
-                    IJobEngine currentEngine;
+                    IJobEngine jobEngine;
                     lock (engineList)
                     {
-                        currentEngine = engineList.Find(engine => engine.CanServeJob(job));
+                        jobEngine = engineList.Find(engine => engine.CanServeJob(job));
                     }
-                    if (currentEngine == null)
+                    if (jobEngine == null)
                     {
                         throw new ArgumentException("No engine for Job type", "job");
                     }
@@ -807,33 +806,33 @@ namespace Rendario.Applications.Perseus.JobDirector
         {
             var jobErrors = new Collection<JobError>();
 
-            bool returnValue;
+            bool success;
             lock (queuedJobList)
             {
-                ICollection<Type> differentJobsTypes = new Collection<Type>();
+                ICollection<Type> checkedEngineTypes = new Collection<Type>();
                 foreach (var job in queuedJobList)
                 {
                     if (IsJobStartable(job))
                     {
                         var jobEngine = engineList.Find(e => e.CanServeJob(job));
-                        if (!differentJobsTypes.Contains(jobEngine.GetType()))
+                        if (!checkedEngineTypes.Contains(jobEngine.GetType()))
                         {
                             //Tuple.Item1: Error Message Description, Tuple.Item2: Action when Button is pressed
                             //To avoid check of additional job types
-                            Tuple<string, Func<bool>> item = null;
-                            if (!jobEngine.CheckPrerequisites(job, out item))
+                            Tuple<string, Func<bool>> errorTuple = null;
+                            if (!jobEngine.CheckPrerequisites(job, out errorTuple))
                             {
-                                var actionHint = item?.Item2 != null ? errorMessageActionHint : errorMessageRemoveHint;
-                                jobErrors.Add(new JobError(job, job.DisplayName + ": " + item?.Item1 + actionHint, item?.Item2));
+                                var actionHint = errorTuple?.Item2 != null ? errorMessageActionHint : errorMessageRemoveHint;
+                                jobErrors.Add(new JobError(job, job.DisplayName + ": " + errorTuple?.Item1 + actionHint, errorTuple?.Item2));
                             }
-                            differentJobsTypes.Add(jobEngine.GetType());
+                            checkedEngineTypes.Add(jobEngine.GetType());
                         }
                     }
                 }
             }
-            returnValue = true;
+            success = true;
 
-            var returnLoop = false;
+            var cancelStart = false;
             foreach (var jobError in jobErrors)
             {
                 MessageDialog.Result dialogResult = MessageDialog.Result.No;
@@ -854,29 +853,29 @@ namespace Rendario.Applications.Perseus.JobDirector
                 switch (dialogResult)
                 {
                     case MessageDialog.Result.Yes:
-                        returnValue &= jobError.Action();
+                        success &= jobError.Action();
                         break;
                     case MessageDialog.Result.Ok:
                     case MessageDialog.Result.No:
                     case MessageDialog.Result.Close:
-                        returnValue &= RemoveJobs(engineList.Find(e => e.CanServeJob(jobError.Item1)));
+                        success &= RemoveJobs(engineList.Find(e => e.CanServeJob(jobError.Job)));
                         break;
                     case MessageDialog.Result.Cancel:
-                        returnValue = false;
-                        returnLoop = true;
+                        success = false;
+                        cancelStart = true;
                         break;
                 }
-                if (returnLoop)
+                if (cancelStart)
                 {
                     break;
                 }
             }
-            return queuedJobList.Count != 0 && returnValue;
+            return queuedJobList.Count != 0 && success;
         }
 
         private bool RemoveJobs(IJobEngine jobEngine)
         {
-            var scheduled = false;
+            var anyJobsRemoved = false;
             lock (queuedJobList)
             {
                 List<IJob> jobsToRemove = new List<IJob>();
@@ -891,7 +890,7 @@ namespace Rendario.Applications.Perseus.JobDirector
                         else
                         {
                             job.IsScheduled = false;
-                            scheduled = true;
+                            anyJobsRemoved = true;
                         }
                     }
                 }
@@ -903,14 +902,14 @@ namespace Rendario.Applications.Perseus.JobDirector
                         continue;
                     }
                     bool modified = queuedJobList.Remove(job);
-                    scheduled |= modified;
+                    anyJobsRemoved |= modified;
                     if (modified)
                     {
                         OnJobDequeued(job, true);
                         OnQueuedJobsChanged();
                     }
                 }
-                return scheduled;
+                return anyJobsRemoved;
             }
         }
         #endregion
@@ -1005,7 +1004,7 @@ namespace Rendario.Applications.Perseus.JobDirector
             var engine = sender as IJobEngine;
             engine.StateChanged -= JobEngineStopHandler;
             State = JobState.Paused;
-            StopEngine(sender as IJobEngine);
+            StopEngine(engine);
         }
 
         public bool CanPreemptJob()
@@ -1473,8 +1472,7 @@ namespace Rendario.Applications.Perseus.JobDirector
             }
 
             await Task.WhenAll(tasks).ConfigureAwait(false);
-            long value = tasks.Sum(x => x.Result.Total - x.Result.Acquired);
-            return value;
+            return tasks.Sum(x => x.Result.Total - x.Result.Acquired);
         }
 
         public async Task CalculateTimeNeededForJobsAsync()

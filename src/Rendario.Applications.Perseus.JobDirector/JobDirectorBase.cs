@@ -813,23 +813,23 @@ namespace Rendario.Applications.Perseus.JobDirector
             lock (queuedJobList)
             {
                 // find first type of job for all unique job engines and check their prerequisites
-                ICollection<Type> jobTypeDone = new Collection<Type>();
+                ICollection<Type> checkedEngineTypes = new Collection<Type>();
                 foreach (var job in queuedJobList)
                 {
                     if (IsJobStartable(job))
                     {
                         IJobEngine engine = this.engineList.Find(e => e.CanServeJob(job));
 
-                        if (!jobTypeDone.Contains(engine.GetType()))
+                        if (!checkedEngineTypes.Contains(engine.GetType()))
                         {
-                            Tuple<string, Func<bool>> errors = null;
-                            if (!engine.CheckPrerequisites(job, out errors))
+                            Tuple<string, Func<bool>> errorTuple = null;
+                            if (!engine.CheckPrerequisites(job, out errorTuple))
                             {
-                                string hint = errors?.Item2 != null ? errorMessageActionHint : errorMessageRemoveHint;
-                                errorMessages.Add(new JobError(job, job.DisplayName + ": " + errors?.Item1 + hint, errors?.Item2));
+                                string hint = errorTuple?.Item2 != null ? errorMessageActionHint : errorMessageRemoveHint;
+                                errorMessages.Add(new JobError(job, job.DisplayName + ": " + errorTuple?.Item1 + hint, errorTuple?.Item2));
 
                             }
-                            jobTypeDone.Add(engine.GetType());
+                            checkedEngineTypes.Add(engine.GetType());
                         }
                     }
                 }
@@ -854,7 +854,7 @@ namespace Rendario.Applications.Perseus.JobDirector
                 {
                     case MessageDialog.Result.Yes: success &= jobError.Action(); break;
                     case MessageDialog.Result.No:
-                    case MessageDialog.Result.Ok: success &= RemoveJobs(engineList.Find(e => e.CanServeJob(jobError.Item1))); break;
+                    case MessageDialog.Result.Ok: success &= RemoveJobs(engineList.Find(e => e.CanServeJob(jobError.Job))); break;
                     case MessageDialog.Result.Cancel: success = false; cancelStart = true; break;
                     default:
                         break;
@@ -1666,7 +1666,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
         private void OnWarning(string warningMessage)
         {
-            OnWarning(warningMessage, false, out var result);
+            OnWarning(warningMessage, false, out _);
         }
 
         private void OnWarning(string warningMessage, bool askToContinue, out bool canContinue)
