@@ -194,8 +194,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
             using (ImageFileHelper imgFileHelper = new ImageFileHelper(sourceImagePath))
             {
-                string metaData = imgFileHelper.GetTiffTag(0x10e, 0);
-                string outerXML = metaData ?? imgFileHelper.GetTiffTag(0x877b, 1);
+                string outerXML = imgFileHelper.GetTiffTag(0x10e, 0) ?? imgFileHelper.GetTiffTag(0x877b, 1);
 
                 if (outerXML!=null)
                 {
@@ -209,7 +208,6 @@ namespace Rendario.Applications.Perseus.JobDirector
                 }
             }
 
-            string metaDataXmlString;
             if (xDoc != null)
             {
                 using (var sw = new Utf8StringWriter())
@@ -218,15 +216,13 @@ namespace Rendario.Applications.Perseus.JobDirector
                     {
                         xDoc.Save(xtw);
                     }
-                    metaDataXmlString = sw.ToString();
+                    return sw.ToString();
                 }
             }
             else
             {
                 return "";
             }
-
-            return metaDataXmlString;
         }
 
         private class Utf8StringWriter : StringWriter
@@ -313,15 +309,15 @@ namespace Rendario.Applications.Perseus.JobDirector
             projectService.CurrentProject.AssignUniqueLayerName(layerGroup, mipTileLayer, true);
             mipTileLayer.Origin = mipTileLayer.Origin.Copy(true, true);
 
-            ITileLayer adaptedMipTileLayer = Maps.Plugins.Data.Adapters.CreateAdapter(sourceTileLayer);
-            ITileLayer adaptedSourceTileLayer = Maps.Plugins.Data.Adapters.CreateAdapter(mipTileLayer);
+            ITileLayer adaptedSourceTileLayer = Maps.Plugins.Data.Adapters.CreateAdapter(sourceTileLayer);
+            ITileLayer adaptedMipTileLayer = Maps.Plugins.Data.Adapters.CreateAdapter(mipTileLayer);
 
             var tileLayerManagerPlugins = pluginContainer.GetServices<ITileLayerManager>(mipTileLayer.PluginGuid);
             foreach (var manager in tileLayerManagerPlugins)
             {
-                if (manager.CanServe(adaptedMipTileLayer))
+                if (manager.CanServe(adaptedSourceTileLayer))
                 {
-                    if (manager.OnCopyGrid(adaptedMipTileLayer, adaptedSourceTileLayer))
+                    if (manager.OnCopyGrid(adaptedSourceTileLayer, adaptedMipTileLayer))
                     {
                         break;
                     }
@@ -334,7 +330,7 @@ namespace Rendario.Applications.Perseus.JobDirector
             this.currentJob.MipTileLayer = mipTileLayer;
             layerGroup.Layers.Add(mipTileLayer);
 
-            selectionService.SelectLayer(adaptedSourceTileLayer);
+            selectionService.SelectLayer(adaptedMipTileLayer);
         }
 
         public void Stop()

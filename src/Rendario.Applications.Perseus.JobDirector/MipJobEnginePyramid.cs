@@ -198,7 +198,7 @@ namespace Rendario.Applications.Perseus.JobDirector
                 using (var tileImageProviderCache = new PerseusBitmapCache(16 * 1024 * 1024))
                 {
                     var totalTiles = this.currentJob.MipLayer.ChannelDefinitions.Count * this.currentJob.MipLayer.NumTimeFrames * this.rows * this.columns;
-                    int tile = 0;
+                    int completedTiles = 0;
                     for (int ch = 0; ch < this.currentJob.MipLayer.ChannelDefinitions.Count; ch++)
                     {
                         for (int time = 0; time < this.currentJob.MipLayer.NumTimeFrames; time++)
@@ -226,9 +226,9 @@ namespace Rendario.Applications.Perseus.JobDirector
                                         this.mipCreator.AddBitmapSource(writeableTileBitmap);
                                         processedPlanes++;
 
-                                        this.Progress = (double)(tile * totalPlanes + processedPlanes) / (totalTiles * totalPlanes);
+                                        this.Progress = (double)(completedTiles * totalPlanes + processedPlanes) / (totalTiles * totalPlanes);
                                     }
-                                    tile++;
+                                    completedTiles++;
                                     this.mipPyramid.DrawImage(this.mipCreator.GetResult(), tileArea);
 
                                     // compute histogram
@@ -314,17 +314,17 @@ namespace Rendario.Applications.Perseus.JobDirector
                 return false;
             }
 
-            var mJob = job as MipJobPyramid;
-            if (mJob.SourceLayer == null || (mJob.SourceLayer.NumPlanes <= 1))
+            var mipJob = job as MipJobPyramid;
+            if (mipJob.SourceLayer == null || (mipJob.SourceLayer.NumPlanes <= 1))
             {
-                reason = "The source layer " + mJob.SourceLayer?.DisplayName + " is not ready for MIP calculation.";
+                reason = "The source layer " + mipJob.SourceLayer?.DisplayName + " is not ready for MIP calculation.";
                 return false;
             }
 
-            var tip = this.imagePyramidManager.GetTileImageProvider(mJob.SourceLayer.Guid) as MultiChannelTileImageProvider;
-            if (tip == null || tip.DiskPixelFormat != PixelFormats.Gray8 && tip.DiskPixelFormat != PixelFormats.Gray16)
+            var tileImageProvider = this.imagePyramidManager.GetTileImageProvider(mipJob.SourceLayer.Guid) as MultiChannelTileImageProvider;
+            if (tileImageProvider == null || tileImageProvider.DiskPixelFormat != PixelFormats.Gray8 && tileImageProvider.DiskPixelFormat != PixelFormats.Gray16)
             {
-                reason = "MIP calculation is not possible on layer " + mJob.SourceLayer?.DisplayName + ".";
+                reason = "MIP calculation is not possible on layer " + mipJob.SourceLayer?.DisplayName + ".";
                 return false;
             }
 
@@ -385,10 +385,10 @@ namespace Rendario.Applications.Perseus.JobDirector
             mipLayer.ChannelGroups.Clear();
             Dictionary<Guid, Guid> dictGroupMapping = new Dictionary<Guid, Guid>();
             // add groups
-            foreach (var group1 in sourceLayer.ChannelGroups)
+            foreach (var sourceGroup in sourceLayer.ChannelGroups)
             {
-                ChannelGroup newGroup = group1.Copy();
-                dictGroupMapping.Add(group1.Guid, newGroup.Guid);
+                ChannelGroup newGroup = sourceGroup.Copy();
+                dictGroupMapping.Add(sourceGroup.Guid, newGroup.Guid);
                 mipLayer.ChannelGroups.Add(newGroup);
 
             }
