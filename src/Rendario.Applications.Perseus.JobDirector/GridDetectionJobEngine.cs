@@ -159,7 +159,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
                         if (tileSquareDetected.Count >= 0)
                         {
-                            GridDetectionHelper.Filter(tileSquareDetected, sumSpace / (double)countSpace);
+                            GridDetectionHelper.Filter(tileSquareDetected, sumSpace / countSpace);
 
                             CurrentActivityDescription = "Saving grid data...";
 
@@ -300,7 +300,7 @@ namespace Rendario.Applications.Perseus.JobDirector
                     {
                         var node = new GridNode(nodes.Item(index));
 
-                        if (node.NodeType == GridNodeTypeEnum.NodeTypeSquareCenter || node.NodeType == GridNodeTypeEnum.NodeTypeSquareCenter)
+                        if (node.NodeType == GridNodeTypeEnum.NodeTypeSquareCenter)
                         {
                             squareFovs.Add(GridDetectionHelper.CreateSquareFov(tileLayer, row, column, nodes.ImageROI, node));
                         }
@@ -309,9 +309,9 @@ namespace Rendario.Applications.Perseus.JobDirector
 
                 var point = GridDetectionHelper.GetPointInTileCoord(tileLayer, nodes.ImageROI, task.Grid.Properties.Spacing);
 
-                var sumSpacing = Math.Sqrt(point.X.GetValue(LinearUnit.Meters) * point.Y.GetValue(LinearUnit.Meters));
+                var averageSquareSpacing = Math.Sqrt(point.X.GetValue(LinearUnit.Meters) * point.Y.GetValue(LinearUnit.Meters));
 
-                return new TileGridDetectionResult(squareFovs, sumSpacing);
+                return new TileGridDetectionResult(squareFovs, averageSquareSpacing);
             }
 
             return new TileGridDetectionResult(null, 0);
@@ -321,12 +321,8 @@ namespace Rendario.Applications.Perseus.JobDirector
         {
             if (Path.GetExtension(filePath).ToLower().StartsWith(".tif"))
             {
-                RawImage image = null;
-
                 using (var reader = new TiffFileReader(filePath))
-                    image = reader.Read();
-
-                return image;
+                    return reader.Read();
             }
 
             return null;

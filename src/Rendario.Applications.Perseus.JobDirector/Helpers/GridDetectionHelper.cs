@@ -50,16 +50,16 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
                     var squareCount = gridData.Count;
                     if (squareCount >= MinimumNumberOfSquares)
                     {
-                        var mediumRotation = gridData.Select(s => CorrectRotation(s.RotationAngle.Radians)).OrderBy(r => r).ElementAt(squareCount / 2);
-                        var rotationFiltered = gridData.Where(s => RotationIsOk(mediumRotation, s.RotationAngle.Radians));
+                        var medianRotation = gridData.Select(s => CorrectRotation(s.RotationAngle.Radians)).OrderBy(r => r).ElementAt(squareCount / 2);
+                        var rotationFiltered = gridData.Where(s => RotationIsOk(medianRotation, s.RotationAngle.Radians));
 
                         // Filter by square-ness
                         var squareFovs = rotationFiltered.Where(s => IsSquare(s.Width.ToBaseType(), s.Height.ToBaseType())).ToList();
 
                         // Filters by median surface
                         var numSquares = squareFovs.Count();
-                        var mediumSurface = numSquares > 0 ? squareFovs.Select(s => CalculateSurface(s.GetAsSizeLength())).OrderBy(s => s).ElementAt(numSquares / 2) : 0;
-                        var surfaceFiltered = squareFovs.Where(s => IsSurfaceOk(mediumSurface, CalculateSurface(s.GetAsSizeLength()))).ToList();
+                        var medianSurface = numSquares > 0 ? squareFovs.Select(s => CalculateSurface(s.GetAsSizeLength())).OrderBy(s => s).ElementAt(numSquares / 2) : 0;
+                        var surfaceFiltered = squareFovs.Where(s => IsSurfaceOk(medianSurface, CalculateSurface(s.GetAsSizeLength()))).ToList();
 
                         entry.Value.Clear();
                         if (surfaceFiltered.Count >= MinimumNumberOfSquares)
@@ -148,12 +148,12 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
         /// <returns>A square <see cref="FovRectangle"/>.</returns>
         internal static FovRectangle CreateSquareFov(TileLayer tileLayer, int row, int column, Rectangle imageROI, GridNode square)
         {
-            var tileSize = new PointLength(column * (tileLayer.TileHfw.GetValue(UnitUsed.Meters) - tileLayer.TileHfw.GetValue(UnitUsed.Meters) * tileLayer.OverlapHorizontal.ToDouble()), row * (tileLayer.TileVfw.GetValue(UnitUsed.Meters) - tileLayer.TileVfw.GetValue(UnitUsed.Meters) * tileLayer.OverlapVertical.ToDouble()), UnitUsed.Meters);
+            var tileOffset = new PointLength(column * (tileLayer.TileHfw.GetValue(UnitUsed.Meters) - tileLayer.TileHfw.GetValue(UnitUsed.Meters) * tileLayer.OverlapHorizontal.ToDouble()), row * (tileLayer.TileVfw.GetValue(UnitUsed.Meters) - tileLayer.TileVfw.GetValue(UnitUsed.Meters) * tileLayer.OverlapVertical.ToDouble()), UnitUsed.Meters);
 
             var squareFov = new FovRectangle
             {
-                X = new Length(tileSize.X.GetValue(UnitUsed.Meters) + square.Center.X * tileLayer.TileHfw.GetValue(UnitUsed.Meters) / imageROI.Width, Length.LengthUnit.Meter).ToPluginType(),
-                Y = new LengthValue(new Length(tileSize.Y.GetValue(UnitUsed.Meters) + square.Center.Y * tileLayer.TileVfw.GetValue(UnitUsed.Meters) / imageROI.Height, Length.LengthUnit.Meter).Meters),
+                X = new Length(tileOffset.X.GetValue(UnitUsed.Meters) + square.Center.X * tileLayer.TileHfw.GetValue(UnitUsed.Meters) / imageROI.Width, Length.LengthUnit.Meter).ToPluginType(),
+                Y = new LengthValue(new Length(tileOffset.Y.GetValue(UnitUsed.Meters) + square.Center.Y * tileLayer.TileVfw.GetValue(UnitUsed.Meters) / imageROI.Height, Length.LengthUnit.Meter).Meters),
                 Width = new Length(tileLayer.TileHfw.GetValue(UnitUsed.Meters) * square.Size.X / imageROI.Width, Length.LengthUnit.Meter).ToPluginType(),
                 Height = new Length(tileLayer.TileVfw.GetValue(UnitUsed.Meters) * square.Size.Y / imageROI.Height, Length.LengthUnit.Meter).ToPluginType(),
                 RotationAngle = new Angle(square.Rotation * (180.0 / Math.PI), Angle.AngleUnit.Degree).ToPluginType()
@@ -201,7 +201,7 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
         /// <returns>A dictionary with intersecting square grids per tile.</returns>
         private static Dictionary<TileData, List<FovRectangle>> GetIntersectingGridSquaresPerTile(FovRectangle gridsquare, Dictionary<TileData, List<FovRectangle>> detectedTileLayerGrids)
         {
-            var intersectingSquares = detectedTileLayerGrids.ToDictionary(k => k.Key, y => y.Value.Where(intersectTile => gridsquare.IntersectsWith(intersectTile)).ToList()).Where(t => t.Value != null && t.Value.Count() > 0);
+            var intersectingSquares = detectedTileLayerGrids.ToDictionary(k => k.Key, y => y.Value.Where(square => gridsquare.IntersectsWith(square)).ToList()).Where(t => t.Value != null && t.Value.Count() > 0);
 
             // Return if there isn't any intersecting grid square available
             if (intersectingSquares.Count() == 0)
@@ -264,17 +264,16 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
                     }
                     else
                     {
-                        var avgIntersectingGridSquare = intersectingGridSquare;
-                        avgIntersectingGridSquare.X = ((Length.FromMeters(intersectingGridSquare.X.Meters) + Length.FromMeters(candidateSquare.X.Meters)) / 2).ToPluginType();
-                        avgIntersectingGridSquare.Y = ((Length.FromMeters(intersectingGridSquare.Y.Meters) + Length.FromMeters(candidateSquare.Y.Meters)) / 2).ToPluginType();
-                        avgIntersectingGridSquare.Width = ((Length.FromMeters(intersectingGridSquare.Width.Meters) + Length.FromMeters(candidateSquare.Width.Meters)) / 2).ToPluginType();
-                        avgIntersectingGridSquare.Height = ((Length.FromMeters(intersectingGridSquare.Height.Meters) + Length.FromMeters(candidateSquare.Height.Meters)) / 2).ToPluginType();
+                        intersectingGridSquare.X = ((Length.FromMeters(intersectingGridSquare.X.Meters) + Length.FromMeters(candidateSquare.X.Meters)) / 2).ToPluginType();
+                        intersectingGridSquare.Y = ((Length.FromMeters(intersectingGridSquare.Y.Meters) + Length.FromMeters(candidateSquare.Y.Meters)) / 2).ToPluginType();
+                        intersectingGridSquare.Width = ((Length.FromMeters(intersectingGridSquare.Width.Meters) + Length.FromMeters(candidateSquare.Width.Meters)) / 2).ToPluginType();
+                        intersectingGridSquare.Height = ((Length.FromMeters(intersectingGridSquare.Height.Meters) + Length.FromMeters(candidateSquare.Height.Meters)) / 2).ToPluginType();
                         if (detectedTileLayerGrids.ContainsKey(intersectingTile.Key))
                         {
                             detectedTileLayerGrids[intersectingTile.Key].Remove(intersectingGridSquare);
                         }
 
-                        detectedTileLayerGrids[intersectingTile.Key].Add(avgIntersectingGridSquare);
+                        detectedTileLayerGrids[intersectingTile.Key].Add(intersectingGridSquare);
                     }
                 }
             }
@@ -306,9 +305,7 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
         {
             var dX = squareFov.X.ToBaseType() - tileFov.X.ToBaseType();
             var dY = squareFov.Y.ToBaseType() - tileFov.Y.ToBaseType();
-            double dist = Math.Sqrt(dX.Meters * dX.Meters + dY.Meters * dY.Meters);
-
-            return dist;
+            return Math.Sqrt(dX.Meters * dX.Meters + dY.Meters * dY.Meters);
         }
 
         /// <summary>
@@ -383,14 +380,14 @@ namespace Rendario.Applications.Perseus.JobDirector.Helpers
         /// <returns>A tile FOV in square coordinates.</returns>
         private static FovRectangle GetTileFovInSquareCoord(TileLayer tileLayer, int row, int column)
         {
-            var squareSize = new SizeLength(tileLayer.TileHfw, tileLayer.TileVfw);
-            var tileSize = new PointLength(column * (tileLayer.TileHfw.GetValue(UnitUsed.Meters) - tileLayer.TileHfw.GetValue(UnitUsed.Meters) * tileLayer.OverlapHorizontal.ToDouble()), row * (tileLayer.TileVfw.GetValue(UnitUsed.Meters) - tileLayer.TileVfw.GetValue(UnitUsed.Meters) * tileLayer.OverlapVertical.ToDouble()), UnitUsed.Meters);
+            var tileSize = new SizeLength(tileLayer.TileHfw, tileLayer.TileVfw);
+            var tileOffset = new PointLength(column * (tileLayer.TileHfw.GetValue(UnitUsed.Meters) - tileLayer.TileHfw.GetValue(UnitUsed.Meters) * tileLayer.OverlapHorizontal.ToDouble()), row * (tileLayer.TileVfw.GetValue(UnitUsed.Meters) - tileLayer.TileVfw.GetValue(UnitUsed.Meters) * tileLayer.OverlapVertical.ToDouble()), UnitUsed.Meters);
             var tileFov = new FovRectangle
             {
-                X = new Length(tileSize.X.GetValue(UnitUsed.Meters) + 0.5 * tileLayer.TileHfw.GetValue(UnitUsed.Meters), Length.LengthUnit.Meter).ToPluginType(),
-                Y = new Length(tileSize.Y.GetValue(UnitUsed.Meters) + 0.5 * tileLayer.TileVfw.GetValue(UnitUsed.Meters), Length.LengthUnit.Meter).ToPluginType(),
-                Width = squareSize.Width.ToPluginType(),
-                Height = squareSize.Height.ToPluginType()
+                X = new Length(tileOffset.X.GetValue(UnitUsed.Meters) + 0.5 * tileLayer.TileHfw.GetValue(UnitUsed.Meters), Length.LengthUnit.Meter).ToPluginType(),
+                Y = new Length(tileOffset.Y.GetValue(UnitUsed.Meters) + 0.5 * tileLayer.TileVfw.GetValue(UnitUsed.Meters), Length.LengthUnit.Meter).ToPluginType(),
+                Width = tileSize.Width.ToPluginType(),
+                Height = tileSize.Height.ToPluginType()
             };
 
             return tileFov;
