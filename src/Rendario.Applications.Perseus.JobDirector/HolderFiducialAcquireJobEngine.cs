@@ -78,7 +78,7 @@ namespace Rendario.Applications.Perseus.JobDirector
         /// </summary>
         private void PrepareHolderWork()
         {
-            holderAcquisition.OnStartHolderWork(HolderInfo, (object)Holder.PluginHolderDefinition, (object)Holder.LocalCalibration, false, privateLock);
+            holderAcquisition.OnStartHolderWork(HolderInfo, Holder.PluginHolderDefinition, Holder.LocalCalibration, false, privateLock);
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
             var useDefined = fiducial.GetDefinedAcquisitionParameters();
             var useFound = fiducial.GetCalibratedAcquisitionParameters();
-            holderAcquisition.PrepareFiducialAcquisition(HolderInfo, fiducialInfo, position, (object)useDefined, (object)useFound, moveStage, setParameters, privateLock);
+            holderAcquisition.PrepareFiducialAcquisition(HolderInfo, fiducialInfo, position, useDefined, useFound, moveStage, setParameters, privateLock);
         }
 
         private void AcquireProcess(object o)
