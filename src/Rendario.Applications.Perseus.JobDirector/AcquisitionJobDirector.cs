@@ -44,7 +44,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 		        var adapter = Maps.Plugins.Data.Adapters.CreateAdapter(tileLayer);
 		        if (creator.ShouldCreateJobForTileLayer(adapter))
 		        {
-		            IJob job = creator?.CreateJobForTileLayer(adapter);
+		            IJob job = creator.CreateJobForTileLayer(adapter);
 
 		            if (CanQueueJob(job))
 		                QueueJob(job);

@@ -98,9 +98,9 @@ namespace Rendario.Applications.Perseus.JobDirector
 	    private void CreateFocusStackMergedLayer(DeepFocusJob deepFocusJob)
 	    {
 	        var adapter = deepFocusJob.TileLayer.CreateAdapter();
-	        var loopCount = 0;
+	        var processedTiles = 0;
 	        var mergedLayer = focusStackProcessingService.CreateMergedLayer(adapter);    
-            var mergedAdapter = mergedLayer.GetTileLayerForAdapter();
+            var mergedTileLayer = mergedLayer.GetTileLayerForAdapter();
 	        for (var row = 0; row < adapter.Rows; row++)
 	        {
 	            for (var col = 0; col < adapter.Columns; col++)
@@ -122,12 +122,12 @@ namespace Rendario.Applications.Perseus.JobDirector
                             Directory.CreateDirectory(parentDir ?? throw new InvalidOperationException());
 
 	                    focusStackProcessingService.ProcessFocusStack(adapter, ch, tile, tileImagePath);
-                        imageDataService.TileStarted(mergedAdapter.Guid, row, col);
-	                    imageDataService.TileAcquired(tileImagePath, mergedAdapter.Guid, row, col, 0, ch, 0, sectionString, false, default(double?));
-	                    imageDataService.TileFinished(mergedAdapter.Guid, row, col);
+                        imageDataService.TileStarted(mergedTileLayer.Guid, row, col);
+	                    imageDataService.TileAcquired(tileImagePath, mergedTileLayer.Guid, row, col, 0, ch, 0, sectionString, false, default(double?));
+	                    imageDataService.TileFinished(mergedTileLayer.Guid, row, col);
 	                }
-	                loopCount++;
-	                Progress = (double) loopCount/totalTiles;
+	                processedTiles++;
+	                Progress = (double) processedTiles/totalTiles;
 	            }
 	        }
             selectionService.SelectLayer(mergedLayer);

@@ -5,7 +5,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 {
     public class JobError : Tuple<IJob, string, Func<bool>>
     {
-        public JobError(IJob item1, string item2, Func<bool> item3) : base(item1, item2, item3)
+        public JobError(IJob job, string message, Func<bool> action) : base(job, message, action)
         {
         }
 

@@ -31,7 +31,7 @@ namespace Rendario.Applications.Perseus.JobDirector
         public void Initialize()
         {
             jobTimeEstimationContainerService = MapsServices.GetService<IJobControlTimeEstimationContainerService>();
-            jobTimeEstimationContainerService.JobTimeEstimationChanged += JobTimeEstimationService_JobTimeEstimationChanged;
+            jobTimeEstimationContainerService.JobTimeEstimationChanged += JobTimeEstimationContainerService_JobTimeEstimationChanged;
             jobTimeEstimationService = MapsServices.GetService<IJobControlTimeEstimationService>();
         }
 
@@ -200,7 +200,7 @@ namespace Rendario.Applications.Perseus.JobDirector
             }
         }
 
-        private void JobTimeEstimationService_JobTimeEstimationChanged(object sender, JobTimeEstimationEventArgs e)
+        private void JobTimeEstimationContainerService_JobTimeEstimationChanged(object sender, JobTimeEstimationEventArgs e)
         {
             IJobTimeProgress jobTime = null;
             lock (timePerJobsLock)

@@ -30,8 +30,7 @@ namespace Rendario.Applications.Perseus.JobDirector
 
         public override bool QueueJob(IJob job)
         {
-            var retVal = base.QueueJob(job);
-            return retVal;
+            return base.QueueJob(job);
         }
 
         public override bool QueueJobs(IEnumerable<IJob> jobsToQueue)

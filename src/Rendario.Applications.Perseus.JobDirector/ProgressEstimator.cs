@@ -65,7 +65,7 @@ namespace Rendario.Applications.Perseus.JobDirector
         {
             var now = DateTime.Now;
             var sinceLastUpdate = now - lastTimeStamp;
-            var currentProgress = progress - lastProgress;
+            var progressSinceLastUpdate = progress - lastProgress;
 
             if (double.IsNaN(progress))
             {
@@ -73,12 +73,12 @@ namespace Rendario.Applications.Perseus.JobDirector
                 return;
             }
 
-            if (currentProgress < 0.0001)
+            if (progressSinceLastUpdate < 0.0001)
             {
                 return;
             }
 
-            var currentTimePerProgress = sinceLastUpdate.TotalMilliseconds / currentProgress;
+            var currentTimePerProgress = sinceLastUpdate.TotalMilliseconds / progressSinceLastUpdate;
             avgTimePerProgress = (nDatapoints * avgTimePerProgress + currentTimePerProgress) / (nDatapoints + 1);
 
             TimeRemaining = TimeSpan.FromMilliseconds((long)(avgTimePerProgress * (1 - progress)));
