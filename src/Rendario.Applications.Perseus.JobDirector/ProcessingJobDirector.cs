@@ -28,11 +28,6 @@ namespace Rendario.Applications.Perseus.JobDirector
             return project.ProcessingQueuedJobs;
         }
 
-        public override bool QueueJob(IJob job)
-        {
-            return base.QueueJob(job);
-        }
-
         public override bool QueueJobs(IEnumerable<IJob> jobsToQueue)
         {
             var done = base.QueueJobs(jobsToQueue);
